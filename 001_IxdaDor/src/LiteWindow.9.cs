@@ -53,6 +53,4 @@ Files.Atomic(Path.Combine(folder,"info-page.json"),Json.Write(data));completed=d
 if(completed!=null&&!closing)BuildInfoWindow(target,completed,true).ShowDialog();
 }
 }
-public sealed class OrderBridgeRecord{public string OrderId{get;set;}public string Email{get;set;}public string PrivateToken{get;set;}public string OrderSha256{get;set;}public string Endpoint{get;set;}public bool Persisted{get;set;}public string RequestId{get;set;}}
-public sealed class OrderBridgeResult{public bool Persisted{get;set;}public string RequestId{get;set;}public string Detail{get;set;}}
 }

@@ -185,4 +185,6 @@ namespace IxdaDor
             }
         }
     }
+    public sealed class OrderBridgeRecord{public string OrderId{get;set;}public string Email{get;set;}public string PrivateToken{get;set;}public string OrderSha256{get;set;}public string Endpoint{get;set;}public bool Persisted{get;set;}public string RequestId{get;set;}}
+    public sealed class OrderBridgeResult{public bool Persisted{get;set;}public string RequestId{get;set;}public string Detail{get;set;}}
 }
