@@ -89,25 +89,27 @@ namespace IxdaDor
    if(record!=null&&LitePolicy.AlreadyAtResetValues(record))stack.Children.Add(SimpleText(T("Brojači su već resetovani. Ovaj zahtev je za novu probu sa novim kodom.","Counters are already reset. This requests another trial with a new code."),12,"#946200"));
    var send=FormButton(direct?T("Pošalji zahtev","Send request"):T("Otvori popunjen mejl","Open completed email"),false);send.IsEnabled=false;
    AutomationProperties.SetAutomationId(send,"RmSendRequest");bool sending=false,submitted=false;
-   Action validate=()=>send.IsEnabled=!demo&&!sending&&!submitted&&OrderCodec.IsEmail(contact.Text);
+   Func<string,bool> isEmail=text=>{try{OrderBridgeClient.CheckEmail(text);return true;}catch{return false;}};
+   Action validate=()=>send.IsEnabled=!demo&&!sending&&!submitted&&isEmail(contact.Text);
    contact.TextChanged+=(s,a)=>validate();
-   send.Click+=async(s,a)=>{if(demo||sending||submitted||!OrderCodec.IsEmail(contact.Text))return;
+   send.Click+=async(s,a)=>{if(demo||sending||submitted||!isEmail(contact.Text))return;
     sending=true;validate();feedback.Text=direct?T("Šaljem zahtev Tintexu...","Sending to Tintex..."):T("Otvaram popunjen mejl...","Opening completed email...");
-    try{var result=await Task.Run(()=>bridge.Submit(json,contact.Text,english));
+    try{var result=await Task.Run(()=>{if(direct)return bridge.Submit(order,bridge.InternalOrderPath(order.OrderId),contact.Text);System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(SimpleMailUri(json,contact.Text,english)){UseShellExecute=true});return null;});
+     bool close=direct&&result.Persisted;
      submitted=direct;sending=false;validate();
-     feedback.Text=(LiteSubmitOutcome.CloseAfterSubmit(direct)?T(
+     feedback.Text=(close?T(
       "Zahtev je primljen. U Firebaseu je otvoren neobrađen zahtev, a cenu i uplatu dogovaramo posebno.",
       "Request received. An unhandled request exists in Firebase. Price and payment are agreed separately.")+Environment.NewLine:T(
       "Email draft je spreman. Tintex vidi ovaj zahtev tek kada klikneš Pošalji u mejl programu.",
-      "Email draft is ready. Tintex receives this request only after you press Send in your email app."))+LiteSubmitOutcome.LeaveWindowOpenNote(direct);
-     if(LiteSubmitOutcome.CloseAfterSubmit(direct)){await Task.Delay(1200);window.Close();}}
-    catch(Exception ex){sending=false;validate();feedback.Text=LitePolicy.IsCurrentRequestExists(ex.Message)?
+      "Email draft is ready. Tintex receives this request only after you press Send in your email app."));
+     if(close){await Task.Delay(1200);window.Close();}}
+    catch(Exception ex){sending=false;validate();feedback.Text=ex.Message.Contains("Saved submission conflict")?
      T("Za ovaj računar i instalaciju već postoji aktuelan zahtev. Tintex pregleda zahtev; ne uključuj i ne pali štampač. Ako želiš drugačiju komercijalnu ponudu, pošalji poruku na isti način bez kupovine.","A current request already exists for this computer and installation. Tintex is reviewing it; do not power on the printer. If you need a different offer, use the same request by message without buying yet."):
     T("Nije uspelo. Pokušaj ponovo. Ako ponovo ne uspe, koristi dugme Kopiraj ceo zahtev i pošalji ga ručno: ","Failed. Try again. If it still fails, use Copy complete request and send it manually: ")+ex.Message;
      Message(ex.Message);}};
    details.Children.Add(send);
    var close=FormButton(T("Zatvori","Close"),false);close.IsCancel=true;stack.Children.Add(close);
-   window.Closing+=(s,a)=>{if(!submitted&&!OrderCodec.IsEmail(contact.Text)&&MessageBox.Show(window,T(
+   window.Closing+=(s,a)=>{if(!submitted&&!isEmail(contact.Text)&&MessageBox.Show(window,T(
     "Nije poslat niti otvoren email. Tekst je i dalje sačuvan u polju preko reset dugmeta.",
     "No email was sent or opened. The text is still in the Request a code field."),T("Pažnja","Notice"),MessageBoxButton.OK)==MessageBoxResult.OK)a.Cancel=true;};
    window.Content=new ScrollViewer{Background=Color("#F2F6FC"),Content=stack,VerticalScrollBarVisibility=ScrollBarVisibility.Auto};

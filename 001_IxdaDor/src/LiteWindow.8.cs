@@ -26,7 +26,7 @@ namespace IxdaDor {
    var q=new TextBox{MinHeight=32,Margin=new Thickness(0,0,0,10)};AutomationProperties.SetAutomationId(q,"RmModelSearch");DockPanel.SetDock(q,Dock.Top);p.Children.Add(q);
    var count=new TextBlock{Margin=new Thickness(0,0,0,10)};DockPanel.SetDock(count,Dock.Top);p.Children.Add(count);
    var list=new ListBox{HorizontalContentAlignment=HorizontalAlignment.Stretch};p.Children.Add(list);
-   Action filter=()=>{if(catalog==null||list==null||count==null)return;string query=q.Text.Trim();var matches=catalog.Models.Where(m=>m.Name.IndexOf(query,StringComparison.OrdinalIgnoreCase)>=0||m.Aliases.Any(a=>a.IndexOf(query,StringComparison.OrdinalIgnoreCase)>=0)).OrderBy(m=>m.Name).ToList();count.Text=MatchSummary(matches.Count);list.ItemsSource=matches.Select(m=>m.Name+" — "+m.Version.Display).ToArray();};
+   Action filter=()=>{if(catalog==null||list==null||count==null)return;string query=q.Text.Trim();var matches=catalog.Models.Values.Where(m=>m.Name.IndexOf(query,StringComparison.OrdinalIgnoreCase)>=0||m.Aliases.Any(a=>a.IndexOf(query,StringComparison.OrdinalIgnoreCase)>=0)).OrderBy(m=>m.Name).ToList();count.Text=MatchSummary(matches.Count);list.ItemsSource=matches.Select(m=>m.Name+" — "+m.Support).ToArray();};
    q.TextChanged+=(s,e)=>filter();
    filter();
    w.Content=p;w.ShowDialog();

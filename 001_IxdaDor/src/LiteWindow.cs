@@ -8,7 +8,7 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
-using IxdaDor.Commercial;
+using Microsoft.Win32;
 
 namespace IxdaDor
 {
@@ -34,32 +34,6 @@ namespace IxdaDor
    }));
   }
 
-  async Task Work(string sr,string en,Func<Task>action)
-  {
-   int ticket=gate.Enter();
-   phase.Text=T(sr,en);
-   SetBusy(true);var start=DateTime.UtcNow;
-   try
-   {
-    await action();
-    var done=LiteOperationGate.DeadlineRemainingMilliseconds(start,OperationTimeout.Milliseconds,DateTime.UtcNow);
-    if(done.IsTimedOut) await service.PrinterLifecycle.DisableAsync();
-    else if(done.IsCancelled) await RunAsync(() => service.PrinterLifecycle.RequestCancel(),TimeSpan.FromSeconds(8));
-   }
-   catch(TimeoutException)
-   {
-    await service.PrinterLifecycle.DisableAsync();
-    bool changed;string note=OperationPolicy.TimeoutNote(demo,record!=null && !demo,out changed);
-    if(changed && record!=null){record=record.WithState("FAILED","Uredjaj nepredvidjen — pokusaj prekinut. / Device unexpected — attempt stopped.",service.WriteSample);RecordOutcome();}
-    Notice("Uredjaj nije reagovao u roku. Operacija je prekinuta.","The device did not respond in time. The operation was stopped.",note);
-   }
-   catch(Exception ex)
-   {
-    Notice("Akcija nije završena.","Action did not finish.",ex.Message);
-   }
-   finally{SetBusy(false);phase.Text=T("Spremno","Ready");gate.Release(ticket);}
-  }
-
   void SaveMotion(){var path=SettingPath("reduced-motion.txt");Files.Atomic(path,reduced.IsChecked==true?"1":"0");RefreshMotion();}
   void RefreshMotion()
   {
@@ -81,147 +55,33 @@ namespace IxdaDor
    if(verify!=null){verify.IsEnabled=LitePolicy.CanVerify(record,gate.Busy,demo);verify.Visibility=record!=null && Labels.CanVerify(record.State)?Visibility.Visible:Visibility.Collapsed;}
    if(activate!=null)activate.IsEnabled=!gate.Busy && !demo;
    if(order!=null)order.IsEnabled=!gate.Busy && !demo && record!=null && record.State=="READ_OK" && grant==null && service.Commerce.ActiveComputer==null && service.Commerce.ShopReady;
-   if(export!=null)export.IsEnabled=!gate.Busy && (record!=null || !string.IsNullOrEmpty(service.CurrentFolder));
+   if(export!=null)export.IsEnabled=!gate.Busy && ((record??simpleCompleted)!=null || !string.IsNullOrEmpty(service.CurrentFolder));
    UpdateSimple();
   }
 
-  async void DiscoverClick(object s,RoutedEventArgs e)
+  void DiscoverClick(object s,RoutedEventArgs e)
   {
-   if(gate.Busy)return;
-   await Work("Čitam sve IxdaDor uređaje…","Reading all IxdaDor devices…",async () =>
-   {
-    await service.PrinterLifecycle.ReadyAsync(false,OnProgress);
-    var list=await RunAsync(() => service.Discover(false,false),TimeSpan.FromSeconds(20));
-    changing=true;devices.Items.Clear();foreach(var item in list)devices.Items.Add(item);
-    devices.SelectedIndex=list.Count>0?0:-1;changing=false;
-    Message(T("Pronađeno: ","Found: ")+list.Count+" RM.");
-    UpdateButtons();
-   });
+   Preview(s,e);
   }
 
-  async void ReadClick(object s,RoutedEventArgs e)
+  void ReadClick(object s,RoutedEventArgs e)
   {
-   var device=devices.SelectedItem as DeviceInfo;
-   if(device==null)return;
-   string port=device.Port;
-   await Work("Čitam izabranu štampačku lampicu…","Reading the selected printer lamp…",async () =>
-   {
-    GatekeeperResult g=null;
-    await service.PrinterLifecycle.WithDeviceAsync(async narrow =>
-    {
-     await narrow(port);
-     await service.PrinterLifecycle.ReadyAsync(record==null || demo,OnProgress);var refreshed=service.Discover(record==null || !Labels.CanVerify(record.State),false).FirstOrDefault(d => string.Equals(d.Port,port,StringComparison.OrdinalIgnoreCase));if(refreshed==null)throw new OperationFailure(OperationPayloadCode.TargetChanged,"Izabrani uređaj više nije jednoznačno dostupan.");
-     g=await service.Read(record,refreshed.Port);
-    });
-    record=g!=null?g.Record:record;grant=record==null?null:service.Commerce.Find(record);
-    changing=true;
-    devices.ItemsSource=null;
-    if((record!=null && record.Device!=null && !record.Device.Allowed)||!HardwareValidation.InstalledDeviceAllowed(service.HardwareAttestation,devices.Items)){devices.SelectedIndex=-1;Message(T("Kriterijum dokazane kompatibilnosti nije ispunjen: odbijen.","Verified compatibility was not satisfied: rejected.")+Environment.NewLine+(record==null?"":record.Note));changing=false;return;}
-    devices.Items.Clear();
-    devices.Items.Add(record.Device);
-    foreach(var existing in service.Discover(false,false))if(!string.Equals(existing.UsbPath,record.Device.UsbPath,StringComparison.OrdinalIgnoreCase))devices.Items.Add(existing);
-    devices.SelectedIndex=0;changing=false;
-    Message(T("Uređaj ostaje gotov za ispis.","Device remains ready."));
-   });
+   Read(s,e);
   }
 
-  async void ResetClick(object s,RoutedEventArgs e)
+  void ResetClick(object s,RoutedEventArgs e)
   {
-   if(record==null||demo)return;
-   string sr=ServisniPosao.EncodeResetColors(record.SerialMode,record.Colors);
-   string en=ServisniPosao.DescribeResetColors(record.SerialMode,record.Colors);
-   string serial=record.Serial;
-   if(string.IsNullOrWhiteSpace(en))
-   {
-    Notice("Reset ispis nije potvrđen.","Reset print is unavailable.","Nema promene stanja odabranih kertridža.");
-    return;
-   }
-   bool confirmed=AskResetConsent(en);
-   if(!confirmed)return;
-   var port=(devices.SelectedItem as DeviceInfo)?.Port;
-   if(port==null)return;
-   await Work("Odabrani Job-1 se šalje…","Sending selected Job-1…",async () =>
-   {
-    if(!await Resume())return;
-    var complete=false;
-    try
-    {
-     await RunAsync(() =>service.ResetCleanPrint(port,sr,service.CommandAuthorization,OnProgress),TimeSpan.FromSeconds(35));
-     if(record.PaperState==PaperState.NotConfirmed||record.PaperState==PaperState.Busy)
-      await service.PrinterLifecycle.DisableAsync();
-     else if(record.PaperState==PaperState.Ready)complete=true;
-     var note=record.PaperState==PaperState.Ready
-      ? T("Reset ispis je potvrđen ili završen. Pokrenite završnu proveru posle ovog izveštaja.","Reset print confirmation or completion was observed. Run final verification after this report.")
-      : (record.PaperState==PaperState.Busy
-       ? T("Priprema ili reset ispis je još aktivan. Završna provera ostaje zaključana (izvor: šampon).","The cleaning or reset print is still active. Final verification remains locked (source: cleaning sheet).")
-       : T("Ishod štampe nije potvrđen. Preključajte uređaj i ponovo očitajte；program ne menja stanje.","Print outcome is unconfirmed. Re-plug and re-read the device; the program has not changed state."));
-     record=record.WithColors(complete?CleanColors.None():CleanColors.ResetUnknown()).WithState(complete?"READING_OK":"FAILED",note,service.WriteSample);grant=service.Commerce.Find(record);
-     RecordOutcome();
-    }
-    catch
-    {
-     await service.PrinterLifecycle.DisableAsync();
-     Notice("Ishod ispisa nije potvrđen.","Print outcome confirmation failed.","Sistem nije potvrdio RAW ispis iste sesije. Ponovo očitajte uređaj; program nije promenio stanje.");
-     record=record.WithState("FAILED","Ishod štampe nije potvrđen u kontrolisanoj petlji. / Print outcome not confirmed.",service.WriteSample);RecordOutcome();
-    }
-   });
+   Reset();
   }
 
-  async void VerifyClick(object s,RoutedEventArgs e)
+  void VerifyClick(object s,RoutedEventArgs e)
   {
-   if(!LitePolicy.CanVerify(record,gate.Busy,demo))return;
-   var port=(devices.SelectedItem as DeviceInfo)?.Port;
-   if(port==null)return;
-   await Work("Šaljem samo sar…","Sending sar only…",async () =>
-   {
-    try
-    {
-     if(!await Resume())return;
-     var outcome=await service.Verify(record,port,OnProgress);
-     record=outcome.Passed?record.WithState("COMPLETED","",service.WriteSample):record.WithState("FAILED","SAR nije potvrđen. / SAR was not confirmed.",service.WriteSample);
-     grant=service.Commerce.Find(record);
-     OperationResultView sarView=OperationResultView.ForState(record.State,record.Note);
-     SetOutcome(sarView.Title,sarView.Detail);
-     RenderRecord();
-    }
-    catch(OperationFailure error)
-    {
-     if(error.Code==OperationPayloadCode.PaperFaultConfirmed || error.Code==OperationPayloadCode.PaperConditionConfirmed)Notice("Verifikacija je prekinuta.","Verification was stopped.","Štampač prijavljuje papirni ili servisni uslov.");
-     else if(error.Code<=OperationPayloadCode.EngineFaultConfirmed)Notice("Verifikacija je prekinuta.","Verification was stopped.","Stampac prijavljuje softverski/engine Jam ili automatski prekid posla.");
-     else if(error.Code<=OperationPayloadCode.SarFailed)Notice("Sar korak nije potvrdjen.","Sar step was not confirmed.","Čitanje status email merača sa ovog izveštaja je javan, potpisan i javno provereljiv. Program nikad ne prelazi na Activate ili Torm ikave.");
-     else Notice("Štampač ne potvrđuje sar izlaz.","The printer does not confirm sar output.","Program nikad ne prelazi na Activate ili Torm ikave.");
-    }
-   });
+   VerifyAfterRestart();
   }
 
-  async void ActivateClick(object s,RoutedEventArgs e)
+  void ActivateClick(object s,RoutedEventArgs e)
   {
-   if(gate.Busy||demo)return;
-   var port=(devices.SelectedItem as DeviceInfo)?.Port;
-   if(port==null)return;
-   await Work("Šaljem Activate sekvencu…","Sending Activate sequence…",async () =>
-   {
-    try
-    {
-     if(!await Resume())return;
-     var outcome=await service.ActivateAndVerify(record,port,OnProgress);
-     record=outcome.Passed?record.WithState("COMPLETED","Activate sekvenca je završena u jednoj MSB sesiji, uz delay od 8 ms između operacija. / The Activate sequence completed in one MSB session with 8 ms delays between operations.",service.WriteSample):record.WithState("FAILED","Sigurnosni interlock nije potvrđen. RESTORE i kasnije sesije nisu dozvoljene. / Safety interlock was not confirmed. RESTORE and later sessions are disabled.",service.WriteSample);
-
-     grant=service.Commerce.Find(record);
-     OperationResultView activateView=OperationResultView.ForState(record.State,record.Note);
-     SetOutcome(activateView.Title,activateView.Detail);
-     RenderRecord();
-    }
-    catch(OperationFailure error)
-    {
-     if(error.Code==OperationPayloadCode.PaperFaultConfirmed || error.Code==OperationPayloadCode.PaperConditionConfirmed)Notice("Activate sekvenca je prekinuta.","The Activate sequence was stopped.","Uređaj se ne smatra uspešnim i RESTORE je onemogućen.");
-     else if(error.Code<=OperationPayloadCode.EngineFaultConfirmed)Notice("Activate sekvenca je prekinuta.","The Activate sequence was stopped.","Engine/soft Jam interlock nije potvrdjen: program nikad nalaze Activate korak.");
-
-     else if(error.Code<=OperationPayloadCode.SarFailed)Notice("Sar korak nije potvrdjen.","Sar step was not confirmed.","Čitanje status email merača sa ovog izveštaja je javan, potpisan i javno provereljiv. Program nikad nalaze Activate korak.");
-
-     else Notice("Aktivacija nije prošla sigurnosni merač.","Activation did not pass the safety meter gate.","Čitanje interlock email merača sa ovog izveštaja je javno provereljiv i potpisan. Program nikad nalaze RESTORE.");
-    }
-   });
+   EnterLicense();
   }
 
   string AskOrderEmail()
@@ -237,25 +97,15 @@ namespace IxdaDor
    actions.Children.Add(cancel);actions.Children.Add(save);panel.Children.Add(actions);prompt.Content=panel;
    return prompt.ShowDialog()==true?box.Text.Trim():null;
   }
-  async void OrderClick(object s,RoutedEventArgs e)
+  void OrderClick(object s,RoutedEventArgs e)
   {
-   if(gate.Busy||demo||record==null||record.State!="READ_OK")return;
-   if(grant!=null||service.Commerce.ActiveComputer!=null){Notice("Dozvola za ovaj uređaj već postoji: bez promena.","A permit for this device already exists: unchanged.","Za PC se zahtev šalje uručno na RM softver — podrška / support.");return;}
-   var email=AskOrderEmail();if(email==null)return;
-   await Work("Šaljem zahtev za aktivaciju…","Submitting activation request…",async () =>
-   {
-    var bridge=ApprovedLink("orderBridgeUrl");
-    if(!service.Commerce.ShopReady||string.IsNullOrWhiteSpace(bridge)){Notice("Veza sa porudžbinama trenutno nije aktivna.","Order connection is not active.","Snimljen je bezbedan priručnik; podrška potvrđuje Softlink/PayPal zapis bez menjanja uređaja.");return;}
-     new OrderBridgeClient(bridge).Submit("NOZZLE_CHECK_WINDOWS",record,service.WriteSample,email);
-     Notice("Zahtev je poslat.","Request was submitted.","Dozvola stiže posle provere uplate; program ne otključava sam. Stanje se proverava ručno.");
-    UpdateButtons();
-   });
+   SubmitOrder();
   }
 
-  void EngineClick(object s,RoutedEventArgs e)
+  async void EngineClick(object s,RoutedEventArgs e)
   {
-   var queue=PickQueue(service.Queues.SharedWindows()!=null?new System.Collections.Generic.List<PrintQueueInfo>{service.Queues.SharedWindows()}:new System.Collections.Generic.List<PrintQueueInfo>(),true);
-   if(queue!=null)Notice("RAW red odabran.","RAW queue selected.","Ako je ovo pogrešan izvor, zatvorite program i otvorite prozor za servisni ispis.");
+   if(gate.Busy)return;
+   await Work("Učitavam EWR ZIP…","Importing EWR ZIP…",ImportEwrArchive);
   }
 
   async void ExportClick(object s,RoutedEventArgs e)
@@ -263,47 +113,12 @@ namespace IxdaDor
    if(gate.Busy)return;
    await Work("Izvozim Reset & Clean report…","Exporting Reset & Clean report…",async () =>
    {
-    service.Commerce.SaveHardwareAttestation(devices.Items.Cast<DeviceInfo>());
-    var ready=service.Commerce.ReadyRecords(record==null?null:record.FolderName);
-    var complete=record==null||ready.Any(item => string.Equals(item.FolderName,record.FolderName,StringComparison.OrdinalIgnoreCase));
-    if(!complete)
-    {
-     Notice("Paket za ovaj pregled nije bezbedan.","Support evidence package was not prepared.","Svi preduslovi moraju biti potpisani i potvrđeni pre izvoza.");
-     return;
-    }
-    int count=ready.Count;string name=service.Commerce.Build(ready);
-    var desktop=Environment.GetFolderPath(Environment.SpecialFolder.Desktop);var pickedArchive=Dialogs.SaveFile(this,"RM-reset-clean-paket-"+DateTime.Now.ToString("yyyyMMdd-HHmm")+".zip");
-    if(record!=null)record=record.WithState("REPORT_EXPORTED","Izvoz je spreman. Datum nije overen.",service.WriteSample);
-    export.IsEnabled=false;
-    Task read=null,print=null;
-    bool ok;
-    try
-    {
-     read=RunAsync(service.PrinterLifecycle.ReadyAsync(false,null),TimeSpan.FromSeconds(8));
-     print=RunAsync(service.PrinterLifecycle.ReadyAsync(true,null),TimeSpan.FromSeconds(8));
-     var slots=service.Commerce.Ensure("com4",ready);string n=name,d=desktop;var chosen=pickedArchive;
-     await RunAsync(async () =>
-     {
-      if(chosen!=null)System.IO.Compression.ZipFile.CreateFromDirectory(slots.ComputerFolder,chosen);
-      else System.IO.Compression.ZipFile.CreateFromDirectory(slots.ComputerFolder,System.IO.Path.Combine(d,n));
-      await read;await print;
-     },TimeSpan.FromSeconds(24));
-     if(!slots.ShopFolder.EndsWith("-unknown",StringComparison.OrdinalIgnoreCase))System.IO.Compression.ZipFile.CreateFromDirectory(slots.ShopFolder,System.IO.Path.Combine(desktop,service.Commerce.ShopArchiveName("com4")));
-     if(!slots.MachinesFolder.EndsWith("-unknown",StringComparison.OrdinalIgnoreCase))System.IO.Compression.ZipFile.CreateFromDirectory(slots.MachinesFolder,System.IO.Path.Combine(desktop,service.Commerce.MachinesArchiveName("com4")));
-     ok=true;
-    }
-    catch(OperationFailure)
-    {
-     await service.PrinterLifecycle.DisableAsync();
-     Notice("Paket za ovaj pregled nije bezbedan.","Support evidence package was not prepared.","Reset/Clean zapis i nulta čišćenja ostaju sačuvani; izveštaj nije izvezen.");
-     return;
-    }
-    catch{ok=false;}
-    finally{Exception cleanup=null;if(read!=null)try{await read;}catch(Exception error){if(cleanup==null)cleanup=error;}if(print!=null)try{await print;}catch(Exception error){if(cleanup==null)cleanup=error;}if(cleanup!=null)await service.PrinterLifecycle.DisableAsync();}
-    grant=record==null?null:service.Commerce.Find(record);
-    SetOutcome(T("Reset & Clean izveštaj je izvezen.","Reset & Clean report was exported."),name+". "+T("Slanje ide samo uručno na ","Send manually to ")+"support@service-desk.example.");
-    if(ok)Message(T("Zip je sačuvan. Pošaljite ga ručno na support@service-desk.example; program ne šalje mejlove.","Zip saved. Send it manually to support@service-desk.example; the application does not send email."));
-    UpdateButtons();
+    var target=record??simpleCompleted;
+    var pickedArchive=new SaveFileDialog{Filter="ZIP (*.zip)|*.zip",FileName="RM-reset-clean-paket-"+DateTime.Now.ToString("yyyyMMdd-HHmm")+".zip",OverwritePrompt=false};
+    if(pickedArchive.ShowDialog(this)!=true)return;
+    var name=await Task.Run(()=>service.Export(target,pickedArchive.FileName));
+    Notice("Reset & Clean izveštaj je izvezen.","Reset & Clean report was exported.",name);
+    Message(T("Zip je sačuvan. Pošaljite ga ručno na support@service-desk.example; program ne šalje mejlove.","Zip saved. Send it manually to support@service-desk.example; the application does not send email."));
    });
   }
 
@@ -315,17 +130,13 @@ namespace IxdaDor
     Message(T("Izaberite RM uređaj koji je priključen. Ovaj sledeći prozor služi samo za održavanje drajvera, ne za prečišćavanje.","Select the attached RM device. The following window is only for driver maintenance, not cleaning."));
     return;
    }
-   var queues=service.Queues.List().Where(q=>string.Equals(q.DriverName,"EPSON RM",StringComparison.OrdinalIgnoreCase)).ToList();
+   var queues=PrintServices.List();
    var queue=PickQueue(queues);
    if(queue==null)return;
    await Work("Otvaram RM prozor za održavanje drajvera…","Opening the RM driver maintenance window…",async () =>
    {
-    await service.PrinterLifecycle.ReadyAsync(true,null);
-    for(string path;(path=service.Devices.UsbPathForIndex(device.Index))!=null;)
-     if(string.Equals(path,device.UsbPath,StringComparison.OrdinalIgnoreCase))break;
-     else await service.PrinterLifecycle.NarrowDeviceAsync(path,true,null);
-    await RunAsync(()=>service.Queues.OpenMaintenance(queue),TimeSpan.FromSeconds(8));
-    Notice("RM prozor za održavanje drajvera je otvoren.","RM driver maintenance window opened.","Bezbednosne postavke proverava firmver sa pravim papirom u plitkom sloju. Nikad ga ne mešajte sa Cleaning prečišćavanjem.");await service.PrinterLifecycle.DisableAsync();
+    using(new DeviceLease())DriverMaintenance.OpenDialog(new System.Windows.Interop.WindowInteropHelper(this).Handle,queue);
+    Notice("RM prozor za održavanje drajvera je otvoren.","RM driver maintenance window opened.","Bezbednosne postavke proverava firmver sa pravim papirom u plitkom sloju. Nikad ga ne mešajte sa Cleaning prečišćavanjem.");
    });
   }
 
