@@ -1,8 +1,7 @@
 using System; using System.Collections.Generic; using System.ComponentModel; using System.Diagnostics; using System.Drawing; using System.IO; using System.IO.Compression; using System.Linq; using System.Reflection; using System.Runtime.InteropServices; using Microsoft.CSharp.RuntimeBinder; using System.Security.Cryptography; using System.Text; using System.Text.RegularExpressions; using System.Threading; using System.Web.Script.Serialization; using System.Windows.Forms; using Microsoft.Win32; using Microsoft.Win32.SafeHandles;
-internal class Setup {
+internal partial class Setup {
  const string Product="RM Reset Lite";
  const string Version="1.2.3-RC1";
- const string PayloadHash="4c1515756a09fb26758820dc039a0ef1f828e2017f7ab8aa916e1b346a6d7890";
  static readonly JavaScriptSerializer J=new JavaScriptSerializer();
  static string root; static bool qa, en;
  [DllImport("kernel32",CharSet=CharSet.Unicode,SetLastError=true)] static extern SafeFileHandle CreateFile(string p,uint access,uint share,IntPtr security,uint creation,uint flags,IntPtr template);

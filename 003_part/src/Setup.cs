@@ -29,9 +29,8 @@ using Binder = Microsoft.CSharp.RuntimeBinder.Binder;
 /// Everything is static, so root, qa, en and migrate must be set by Main before any path property,
 /// registry path or install step is used.
 /// </summary>
-class Setup {
+partial class Setup {
     const string Product = "RM Reset Lite", Version = "1.2.5-RC1";
-    const string PayloadHash = "b09c26355ebcd36577fb5977e1163cf3b98861808cc147eb3518bba9b60d6c7f";
     static readonly JavaScriptSerializer J = new JavaScriptSerializer();
     /// <summary>
     /// qa redirects Desktop, Programs and Reg under root so test runs never touch the real shell
