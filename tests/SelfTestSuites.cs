@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using IxdaDor;
 using Xunit;
 
@@ -8,5 +9,14 @@ public class SelfTestSuites
     {
         var report = SelfTests.Run();
         Assert.Contains(", FAIL: 0", report);
+    }
+
+    [Fact]
+    public void OperationPresentationSelfTestsPass()
+    {
+        var failed = new List<string>();
+        int count = OperationPresentationTests.Run((ok, label) => { if (!ok) failed.Add(label); });
+        Assert.Empty(failed);
+        Assert.True(count > 10);
     }
 }
