@@ -1,0 +1,38 @@
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+public class InstallerTests
+{
+    static int Run(string setup, string args)
+    {
+        var start = new ProcessStartInfo("mono", "\"" + setup + "\" " + args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+        start.EnvironmentVariables["MONO_IOMAP"] = "all";
+        using (var p = Process.Start(start))
+        {
+            p.StandardOutput.ReadToEndAsync(); p.StandardError.ReadToEndAsync();
+            Assert.True(p.WaitForExit(120000), "installer did not finish");
+            return p.ExitCode;
+        }
+    }
+
+    [Theory]
+    [InlineData("002_part")]
+    [InlineData("003_part")]
+    public void QaInstallStaysInsideItsFolderAndReachesItsWindowsStep(string part)
+    {
+        var setup = Path.Combine(Support.RepoRoot(), part, "bin", "Debug", "net48", "Setup.exe");
+        Assert.True(File.Exists(setup), setup);
+        var outside = Path.Combine(Support.NewDir(), "elsewhere");
+        Assert.Equal(2, Run(setup, "--qa-install \"" + outside + "\""));
+        Assert.False(Directory.Exists(outside));
+        var qa = Path.Combine(Support.NewDir(), "installer-qa");
+        Directory.CreateDirectory(qa);
+        Assert.Equal(1, Run(setup, "--qa-install \"" + Path.Combine(qa, "root") + "\""));
+        var error = File.ReadAllText(Directory.GetFiles(qa, "setup-error-*.txt").Single());
+        Assert.DoesNotContain(".NET Framework 4.8 is required", error);
+        Assert.DoesNotContain("Payload hash mismatch", error);
+        Assert.Contains("Outside package", error);
+    }
+}
