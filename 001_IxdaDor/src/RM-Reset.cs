@@ -173,22 +173,22 @@ public sealed class Commerce {
     /// Fails closed: a claim file that is malformed, unreadable or unprovable counts as unresolved
     /// and returns true. Claims with a plan are computer claims and are skipped if the plan is
     /// valid. Device claims for another model or serial are ignored. Both the token claim and the
-    /// order-&lt;installation&gt;-&lt;order&gt; claim written by ClaimLocked carry tokenId, orderId
-    /// and sessionId, so each is checked here.
+    /// order-&lt;installation&gt;-&lt;order&gt; claim written by ClaimLocked carry TokenId, OrderId
+    /// and SessionId, so each is checked here.
     /// </summary>
     bool HasUnresolvedDeviceClaim(SessionRecord ready) {
         foreach (var file in Directory.GetFiles(Path.Combine(data, "claims"), "*.json")) {
             try {
                 var m = Json.Object(Json.Serializer().DeserializeObject(File.ReadAllText(file, Encoding.UTF8)));
                 if (m == null) return true;
-                var plan = Json.Text(m, "plan");
+                var plan = Json.Text(m, "Plan");
                 if (!string.IsNullOrEmpty(plan)) {
                     if (!ComputerLicenseRules.ValidPlan(plan)) return true;
                     continue;
                 }
-                var tokenId = Json.Text(m, "tokenId");
-                var orderId = Json.Text(m, "orderId");
-                var sessionId = Json.Text(m, "sessionId");
+                var tokenId = Json.Text(m, "TokenId");
+                var orderId = Json.Text(m, "OrderId");
+                var sessionId = Json.Text(m, "SessionId");
                 if (!GrantRules.Id(tokenId) || !GrantRules.Id(orderId) || !Regex.IsMatch(sessionId ?? "", "^[a-zA-Z0-9-]{1,80}$")) return true;
                 var orderPath = Path.Combine(data, "orders", orderId + ".json");
                 if (!File.Exists(orderPath)) return true;
@@ -333,8 +333,8 @@ public sealed class Commerce {
         foreach (var file in Directory.GetFiles(Path.Combine(data, "claims"), "*.json")) {
             try {
                 var m = Json.Object(Json.Serializer().DeserializeObject(File.ReadAllText(file, Encoding.UTF8)));
-                if (!ComputerLicenseRules.ValidPlan(Json.Text(m, "plan"))) continue;
-                var sid = Json.Text(m, "sessionId");
+                if (!ComputerLicenseRules.ValidPlan(Json.Text(m, "Plan"))) continue;
+                var sid = Json.Text(m, "SessionId");
                 if (!Regex.IsMatch(sid ?? "", "^[a-zA-Z0-9-]{1,80}$")) return true;
                 var p = Path.Combine(Path.GetDirectoryName(data), "sessions", sid, "session.json");
                 if (!File.Exists(p) || !File.Exists(p + ".sha256") || File.ReadAllText(p + ".sha256").Trim() != Files.Hash(p)) return true;
@@ -387,8 +387,8 @@ public sealed class Commerce {
             try {
                 var m = Json.Object(Json.Serializer().DeserializeObject(File.ReadAllText(file, Encoding.UTF8)));
                 if (m == null) return true;
-                if (!string.IsNullOrEmpty(Json.Text(m, "plan"))) continue;
-                if (Json.Text(m, "orderId") == orderId) return true;
+                if (!string.IsNullOrEmpty(Json.Text(m, "Plan"))) continue;
+                if (Json.Text(m, "OrderId") == orderId) return true;
             } catch { return true; }
         }
         return false;
