@@ -46,7 +46,7 @@ namespace IxdaDor
             DeviceInfo d=devices.SelectedItem as DeviceInfo;
             if(d==null||!d.Allowed) return;
             if(record!=null && Labels.CanVerify(record.State) && !Confirm(T("Sačuvan je nedovršen reset. Nova sesija ne zamenjuje 'Proveri posle restarta'. Nastaviti novo očitavanje?","An unresolved reset exists. A new read does not replace Verify after restart. Start a separate read?"))) return;
-            await Work("Očitavanje statusa i brojača…","Reading status and counters…",async()=>{ record=await Task.Run(()=>service.Read(d)); grant=service.Commerce.Find(record); RecordOutcome(); });
+            await Work("Očitavanje statusa i brojača…","Reading status and counters…",async()=>{ SimpleAcceptReading(await Task.Run(()=>service.Read(d)),service.History()); grant=service.Commerce.Find(record); RecordOutcome(); });
         }
         private async void Preview(object sender, RoutedEventArgs e)
         {

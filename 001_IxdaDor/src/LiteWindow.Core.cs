@@ -273,9 +273,11 @@ namespace IxdaDor
 
   async void SimpleRefreshClick(object s,RoutedEventArgs e)
   {
-   if(gate.Busy||(!demo&&!File.Exists(service.Engine.Archive))){Preview(s,e);return;}
+   if(gate.Busy)return;
+   if(!demo&&!File.Exists(service.Engine.Archive)){Preview(s,e);return;}
    await Work("Tražim USB uređaje…","Finding USB devices…",async()=>{var found=await Task.Run(()=>service.Discover());SimpleSetDevices(found,devices.SelectedItem as DeviceInfo);});
-   if(devices.SelectedItem is DeviceInfo d&&d.Allowed)Read(s,e);
+   // A fresh reading follows; SimpleAcceptReading resumes an unverified job of the same printer.
+   if(devices.SelectedItem is DeviceInfo d&&d.Allowed){record=null;grant=null;Read(s,e);}
   }
 
   void SimpleRequestClick(object s,RoutedEventArgs e)
