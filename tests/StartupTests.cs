@@ -29,6 +29,21 @@ public class StartupTests
     }
 
     [Fact]
+    public void BuildOutputIsItsOwnRootAndNamesTheProduct()
+    {
+        var exeDir = System.AppDomain.CurrentDomain.BaseDirectory; var privateBase = Support.NewDir();
+        string warning;
+        Assert.Equal(exeDir, PortableBootstrap.Prepare(exeDir, privateBase, out warning));
+        Assert.Null(warning);
+        Assert.False(Directory.Exists(Path.Combine(privateBase, "startup")));
+        I18n.Load(exeDir);
+        Assert.NotEqual("PaymentRequired", I18n.T("PaymentRequired"));
+        var info = System.Diagnostics.FileVersionInfo.GetVersionInfo(Path.Combine(exeDir, "RM-Reset-Lite.exe"));
+        Assert.Equal("RM Reset Lite", info.ProductName);
+        Assert.Equal("RM Reset Lite", info.FileDescription);
+    }
+
+    [Fact]
     public void InvalidShopIsPreservedAndRunMovesToSafeRuntime()
     {
         var exeDir = Support.NewDir(); var privateBase = Support.NewDir();
