@@ -44,7 +44,7 @@ namespace IxdaDor
    FontFamily=new FontFamily("Segoe UI");FontSize=14;Background=Color("#F2F6FC");Foreground=Color("#17263D");
    clock=new DispatcherTimer{Interval=TimeSpan.FromSeconds(1)};clock.Tick+=ClockTick;
    motion=new DispatcherTimer{Interval=TimeSpan.FromSeconds(2)};motion.Tick+=MotionTick;motion.Start();
-   Content=BuildLayout();
+   Content=BuildLayout();foreach(var change in translations)change();
    Closing+=WindowClosing;Closed+=WindowClosed;Closed+=(s,e)=>motion.Stop();
    SizeChanged+=(s,e)=>StackActions(ActualWidth<900);StateChanged+=(s,e)=>RefreshMotion();
    Loaded+=(s,e)=>{CheckPending();Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle,new Action(()=>{if(!closing)SimpleStartupList();}));};
@@ -72,7 +72,7 @@ namespace IxdaDor
 
    var page=new StackPanel{Margin=new Thickness(24,16,24,24)};
    var steps=new StackPanel();
-   steps.Children.Add(SimpleText(T("Reset brojača u tri koraka","Reset counters in three steps"),22,"#163A70"));
+   var heading=Label("Reset brojača u tri koraka","Reset counters in three steps",22);heading.Foreground=Color("#163A70");steps.Children.Add(heading);
    var chooser=new DockPanel{Margin=new Thickness(0,4,0,10)};
    simpleRefresh=SimpleButton("Pronađi USB štampače","Find USB printers","RmSimpleRefresh",SimpleRefreshClick);simpleRefresh.Margin=new Thickness(8,0,0,0);DockPanel.SetDock(simpleRefresh,Dock.Right);chooser.Children.Add(simpleRefresh);
    devices=new ComboBox{MinHeight=38,VerticalContentAlignment=VerticalAlignment.Center};AutomationProperties.SetAutomationId(devices,"RmDevices");
