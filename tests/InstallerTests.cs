@@ -20,7 +20,7 @@ public class InstallerTests
     [Theory]
     [InlineData("002_part")]
     [InlineData("003_part")]
-    public void QaInstallStaysInsideItsFolderAndReachesItsWindowsStep(string part)
+    public void QaInstallStaysInsideItsFolderAndQaRemoveNeedsAReceipt(string part)
     {
         var setup = Path.Combine(Support.RepoRoot(), part, "bin", "Debug", "net48", "Setup.exe");
         Assert.True(File.Exists(setup), setup);
@@ -34,5 +34,10 @@ public class InstallerTests
         Assert.DoesNotContain(".NET Framework 4.8 is required", error);
         Assert.DoesNotContain("Payload hash mismatch", error);
         Assert.Contains("Outside package", error);
+        var removeQa = Path.Combine(Support.NewDir(), "installer-qa"); var installed = Path.Combine(removeQa, "root");
+        Directory.CreateDirectory(installed); File.WriteAllText(Path.Combine(installed, "keep.txt"), "user file");
+        Assert.Equal(1, Run(setup, "--qa-remove \"" + installed + "\""));
+        Assert.Contains("Missing receipt", File.ReadAllText(Directory.GetFiles(removeQa, "setup-error-*.txt").Single()));
+        Assert.Equal("user file", File.ReadAllText(Path.Combine(installed, "keep.txt")));
     }
 }

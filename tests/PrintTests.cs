@@ -1,5 +1,7 @@
 using System;
 using System.Drawing;
+using System.IO;
+using System.Linq;
 using IxdaDor;
 using Xunit;
 
@@ -43,5 +45,51 @@ public class PrintTests
         Assert.Throws<ArgumentException>(() => PaperTests.Validate(1, 11, 11, "BLANK"));
         Assert.Throws<ArgumentException>(() => PaperTests.Validate(3, 2, 3, "BLANK"));
         Assert.Throws<ArgumentException>(() => PaperTests.Validate(1, 1, 1, "NOZZLE"));
+    }
+
+    [Fact]
+    public void PrinterDoctorDescribesTheQueueInEitherLanguage()
+    {
+        var offline = new PrintQueueInfo { Name = "EPSON L3150 Series", Driver = "EPSON L3150 Series", Port = "USB001", Status = "7", ErrorState = "9" };
+        var english = PrintServices.Diagnostic(offline, true);
+        foreach (var part in new[] { "Queue: EPSON L3150 Series", "Driver: EPSON L3150 Series", "Port: USB001", "Windows status: Offline (7)", "DetectedErrorState: 9", "Check power", "Epson maintenance" }) Assert.Contains(part, english);
+        var other = new PrintQueueInfo { Name = "Office", Driver = "HP Universal", Port = "IP_10", Status = "3" };
+        var serbian = PrintServices.Diagnostic(other, false);
+        foreach (var part in new[] { "Red: Office", "Drajver: HP Universal", "Port: IP_10", "Windows stanje: Mirovanje (3)", "alat ovog proizvođača" }) Assert.Contains(part, serbian);
+        Assert.DoesNotContain("Proverite napajanje", serbian);
+        Assert.Throws<ArgumentNullException>(() => PrintServices.Diagnostic(null, true));
+    }
+
+    [Fact]
+    public void PaperTestSheetsAreSubmittedOnceAndAFailureIsUncertain()
+    {
+        var folder = Support.NewDir(); int calls = 0;
+        var first = PaperTests.SubmitOnce(folder, 1, 2, 3, "NUMBERED", () => { calls++; throw new InvalidOperationException("spooler gone"); });
+        Assert.Equal("OUTCOME_UNCERTAIN", first.State);
+        Assert.True(File.Exists(Path.Combine(folder, "submission-1.json")));
+        Assert.Throws<IOException>(() => PaperTests.SubmitOnce(folder, 1, 2, 3, "NUMBERED", () => { calls++; return new PaperSubmission { State = "DRIVER_ACCEPTED" }; }));
+        Assert.Equal(1, calls);
+        Assert.Equal("DRIVER_ACCEPTED", PaperTests.SubmitOnce(folder, 3, 1, 3, "NUMBERED", () => new PaperSubmission { State = "DRIVER_ACCEPTED" }).State);
+    }
+
+    [Fact]
+    public void DirectNozzleCheckNeedsConfirmationAndTheEngineAndIsSubmittedOnce()
+    {
+        var service = new Service(Support.NewDir(), false, _ => { }, Support.NewDir());
+        var record = WorkflowTests.LiveRecord(service);
+        record.Device = new DeviceInfo { Allowed = true, Index = 1, Model = "L3150", RawModel = "L3150 Series", ClassName = "USBPRINT mi_01", UsbPath = @"\\?\usb#vid_04b8&pid_1143&mi_01#7&1" };
+        var queue = new PrintQueueInfo { Name = "EPSON L3150 Series", Driver = "EPSON L3150 Series", Port = "USB001" };
+        var checks = Path.Combine(service.DataRoot, "nozzle-checks");
+        Assert.Throws<InvalidOperationException>(() => DirectNozzle.Send(service, record, queue, false, _ => { }));
+        Assert.False(Directory.Exists(checks));
+        File.WriteAllText(service.Engine.Archive, "not the pinned engine");
+        Assert.Throws<InvalidDataException>(() => DirectNozzle.Send(service, record, queue, true, _ => { }));
+        var folder = Directory.GetDirectories(checks).Single();
+        Assert.True(File.Exists(Path.Combine(folder, "error.txt")));
+        Assert.False(File.Exists(Path.Combine(folder, "attempt.json")));
+        int calls = 0;
+        Assert.True(DirectNozzle.SubmitOnce(folder, record.Serial, queue, () => { calls++; return new NozzleSubmission { Accepted = true }; }).Accepted);
+        Assert.Throws<IOException>(() => DirectNozzle.SubmitOnce(folder, record.Serial, queue, () => { calls++; return new NozzleSubmission { Accepted = true }; }));
+        Assert.Equal(1, calls);
     }
 }

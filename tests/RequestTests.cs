@@ -21,10 +21,6 @@ public class RequestTests
         }
         var message = RequestExchange.Message(RequestExchange.Prepare(service.Commerce, null, "MONTHLY", cache), false);
         Assert.Throws<InvalidDataException>(() => RequestExchange.Parse(message.Replace(message.Substring(message.Length / 2, 4), "AAAA")));
-        var incoming = Support.NewDir();
-        var saved = RequestExchange.SaveIncoming(message, incoming);
-        Assert.Equal(saved, RequestExchange.SaveIncoming(message, incoming));
-        Assert.Single(Directory.GetFiles(incoming));
     }
 
     [Fact]

@@ -22,6 +22,7 @@ public class WorkflowTests
         service.Verify(record, true);
         Assert.Equal("VERIFIED", record.State);
         Assert.Equal("VERIFIED", service.History().Single().State);
+        Directory.CreateDirectory(Path.Combine(record.Folder, "engine")); File.WriteAllText(Path.Combine(record.Folder, "engine", "database.json"), "{}");
         var zip = Path.Combine(Support.NewDir(), "report.zip");
         service.Export(record, zip);
         using (var archive = ZipFile.OpenRead(zip))
@@ -66,7 +67,7 @@ public class WorkflowTests
         var code = LicenseCode.Encode(new SignedGrant { PayloadBase64 = Convert.ToBase64String(new byte[] { 123, 125 }), SignatureBase64 = Convert.ToBase64String(new byte[] { 1, 2, 3 }) });
         var error = Assert.Throws<InvalidDataException>(() => service.Commerce.ImportCode(code, record));
         Assert.Equal(I18n.T("InvalidActivation"), error.Message);
-        Assert.Null(service.Commerce.Find(record));
+        foreach (var stored in new[] { "grants", "computer-grants" }) Assert.Empty(Directory.GetFiles(Path.Combine(service.DataRoot, "commerce", stored)));
         Assert.Throws<InvalidOperationException>(() => new Service(Support.NewDir(), true, _ => { }, Support.NewDir()).Commerce.ImportCode(code, record));
     }
 
@@ -85,5 +86,15 @@ public class WorkflowTests
         Assert.Throws<InvalidDataException>(() => LicenseCode.Decode(noncanonical));
         Assert.Throws<InvalidDataException>(() => LicenseCode.Decode("RM2." + parts[1] + "." + parts[2]));
         Assert.Throws<InvalidDataException>(() => LicenseCode.Decode(parts[0] + "." + parts[1]));
+    }
+
+    [Fact]
+    public void DemoModelSearchFindsByNameAndAlias()
+    {
+        var catalog = Fixtures.Catalog();
+        Func<string, string[]> search = query => catalog.Models.Values.Where(m => m.Name.IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0 || m.Aliases.Any(a => a.IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0)).Select(m => m.Name + " — " + m.Support).ToArray();
+        Assert.Equal(new[] { "L5290 — Profil postoji — nije hardverska potvrda" }, search("l5290"));
+        Assert.Equal(new[] { "L5290 — Profil postoji — nije hardverska potvrda" }, search("L5298"));
+        Assert.Empty(search("XP-15000"));
     }
 }
