@@ -87,9 +87,9 @@ public class PrintTests
         var folder = Directory.GetDirectories(checks).Single();
         Assert.True(File.Exists(Path.Combine(folder, "error.txt")));
         Assert.False(File.Exists(Path.Combine(folder, "attempt.json")));
-        int calls = 0;
-        Assert.True(DirectNozzle.SubmitOnce(folder, record.Serial, queue, () => { calls++; return new NozzleSubmission { Accepted = true }; }).Accepted);
-        Assert.Throws<IOException>(() => DirectNozzle.SubmitOnce(folder, record.Serial, queue, () => { calls++; return new NozzleSubmission { Accepted = true }; }));
+        int calls = 0; Func<NozzleSubmission> submit = () => { calls++; return new NozzleSubmission { Accepted = true }; };
+        Assert.True(DirectNozzle.SubmitOnce(folder, record.Serial, queue, submit).Accepted);
+        Assert.Throws<IOException>(() => DirectNozzle.SubmitOnce(folder, record.Serial, queue, submit));
         Assert.Equal(1, calls);
     }
 }
