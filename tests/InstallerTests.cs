@@ -34,6 +34,7 @@ public class InstallerTests
         Assert.DoesNotContain(".NET Framework 4.8 is required", error);
         Assert.DoesNotContain("Payload hash mismatch", error);
         Assert.Contains("Outside package", error);
+        Assert.Empty(Directory.GetDirectories(Path.Combine(qa, "root"), "stage-*"));
         var removeQa = Path.Combine(Support.NewDir(), "installer-qa"); var installed = Path.Combine(removeQa, "root");
         Directory.CreateDirectory(installed); File.WriteAllText(Path.Combine(installed, "keep.txt"), "user file");
         Assert.Equal(1, Run(setup, "--qa-remove \"" + installed + "\""));

@@ -31,6 +31,7 @@ namespace IxdaDor
             {
                 if (number < 1) return english ? "The sheet count must be at least 1." : "Broj listova mora biti najmanje 1.";
                 if (maximum.HasValue && number > maximum.Value) return english ? "The sheet count exceeds the validated profile maximum." : "Broj listova prelazi maksimum validiranog profila.";
+                if (number <= int.MaxValue) return english ? "Letters and other characters are not accepted; enter a whole number." : "Slova i drugi znakovi nisu prihvaćeni; unesite ceo broj.";
                 return english ? "The sheet count is outside the supported technical range." : "Broj listova je izvan podržanog tehničkog opsega.";
             }
             if (text.All(char.IsDigit)) return english ? "The sheet count is outside the supported technical range." : "Broj listova je izvan podržanog tehničkog opsega.";

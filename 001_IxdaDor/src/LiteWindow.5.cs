@@ -111,7 +111,7 @@ namespace IxdaDor
    var close=FormButton(T("Zatvori","Close"),false);close.IsCancel=true;stack.Children.Add(close);
    window.Closing+=(s,a)=>{if(!submitted&&!isEmail(contact.Text)&&MessageBox.Show(window,T(
     "Nije poslat niti otvoren email. Tekst je i dalje sačuvan u polju preko reset dugmeta.",
-    "No email was sent or opened. The text is still in the Request a code field."),T("Pažnja","Notice"),MessageBoxButton.OK)==MessageBoxResult.OK)a.Cancel=true;};
+    "No email was sent or opened. The text is still in the Request a code field."),T("Pažnja","Notice"),MessageBoxButton.OKCancel)==MessageBoxResult.Cancel)a.Cancel=true;};
    window.Content=new ScrollViewer{Background=Color("#F2F6FC"),Content=stack,VerticalScrollBarVisibility=ScrollBarVisibility.Auto};
    return window;
   }

@@ -58,8 +58,8 @@ partial class Setup {
     /// </summary>
     static string Reg { get { return qa ? "Software\\BelriRia\\InstallerQA\\SDK-" + HashText(root).Substring(0,16) : @"Software\Microsoft\Windows\CurrentVersion\Uninstall\RMResetLiteSDK"; } }
     /// <summary>
-    /// Returns the English text only when the language dialog set en; every other run, including
-    /// --remove, gets the first argument.
+    /// Returns the English text only when the language dialog set en, or when the uninstaller's copy
+    /// was started with --remove --en; every other run gets the first argument.
     /// </summary>
     static string T(string sr, string english) { return en ? english : sr; }
     /// <summary>
@@ -296,7 +296,8 @@ partial class Setup {
         // over another installation's registration.
         using (RegistryKey existing = Registry.CurrentUser.OpenSubKey(Reg)) if (existing != null && !string.Equals((string)existing.GetValue("InstallLocation"), root, StringComparison.OrdinalIgnoreCase)) throw new IOException("Registration belongs to a different installation");
         string stage = Path.Combine(root, "stage-" + Guid.NewGuid().ToString("N"));
-        Dictionary<string,string> files = Extract(stage);
+        // A failed step leaves no stage folder behind, so root can still be removed.
+        Dictionary<string,string> files; try { files = Extract(stage);
         if (Directory.Exists(AppDir)) {
             // Reinstalling the same version only checks that the installed files are unchanged. A
             // modified file aborts the run and is left as it is.
@@ -306,6 +307,7 @@ partial class Setup {
             foreach (var f in files) File.Delete(Safe(stage, f.Key));
             EmptyDirectories(stage); Directory.Delete(stage);
         } else Directory.Move(stage, AppDir);
+        } finally { if (Directory.Exists(stage)) Directory.Delete(stage, true); }
         foreach (var f in files) receipt.Files[Version + "/" + f.Key] = f.Value;
         string uninstaller = Path.Combine(AppDir, "Uninstall.exe"), current = Assembly.GetExecutingAssembly().Location;
         // The setup executable copies itself in as the uninstaller; an existing uninstaller with
@@ -367,7 +369,7 @@ partial class Setup {
         // A qa root must not be a drive root and must contain "installer-qa", so test runs cannot
         // be pointed at an arbitrary folder.
         if (qa && (Path.GetPathRoot(root) == root || !root.Contains("installer-qa"))) return 2;
-        bool remove = a.Length == 1 && a[0] == "--remove", doUninstall = a.Length == 1 && a[0] == "--uninstall";
+        bool remove = a.Length > 0 && a[0] == "--remove" && (a.Length == 1 || a.Length == 2 && a[1] == "--en"), doUninstall = a.Length == 1 && a[0] == "--uninstall"; en = remove && a.Length == 2;
         // Any other argument list returns 2 without changes; no arguments means an interactive
         // install.
         if (a.Length > 0 && !qa && !remove && !doUninstall) return 2;
@@ -388,9 +390,10 @@ partial class Setup {
                     if (doUninstall) {
                         if (MessageBox.Show(T("Ukloniti novu SDK instalaciju? Istorija, aktivacije i prethodna RM instalacija ostaju sačuvane.", "Remove the SDK installation? History, activations and the previous RM installation are preserved."), Product, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return 0;
                         // The uninstaller copies itself to the temp folder and starts that copy
-                        // with --remove, so the file under AppDir can be deleted. The copy waits
-                        // on the same mutex, which this process releases as it returns.
-                        string temp = Path.Combine(Path.GetTempPath(), "RM-Lite-Uninstall-" + Guid.NewGuid().ToString("N") + ".exe"); File.Copy(Assembly.GetExecutingAssembly().Location, temp); Process.Start(new ProcessStartInfo(temp, "--remove") { UseShellExecute = false, CreateNoWindow = true }); return 0;
+                        // with --remove (and --en after English was chosen), so the file under
+                        // AppDir can be deleted. The copy waits on the same mutex, which this
+                        // process releases as it returns.
+                        string temp = Path.Combine(Path.GetTempPath(), "RM-Lite-Uninstall-" + Guid.NewGuid().ToString("N") + ".exe"); File.Copy(Assembly.GetExecutingAssembly().Location, temp); Process.Start(new ProcessStartInfo(temp, en ? "--remove --en" : "--remove") { UseShellExecute = false, CreateNoWindow = true }); return 0;
                     }
                     if (remove || qa && a[0] == "--qa-remove") { Remove(); if (!qa) MessageBox.Show(T("Program je uklonjen. Korisnički podaci i izmenjeni fajlovi su sačuvani.", "Program removed. User data and modified files are preserved."), Product); return 0; }
                     if (!qa && MessageBox.Show(T("Instalirati / ažurirati RM Reset Lite 1.2.5 RC1?\n\nReset brojača otpadnog mastila za Epson.\nEWR SDK 1.4.1. Podrška zavisi od modela i firmvera.\n\nAžurira postojeće RM Reset Lite prečice na novu verziju i pravi rezervnu kopiju. Čuva stare programe, istoriju i aktivacije.\nLokacija: ", "Install / update RM Reset Lite 1.2.5 RC1?\n\nWaste ink counter reset for Epson.\nEWR SDK 1.4.1. Support depends on the model and firmware.\n\nUpdates existing RM Reset Lite shortcuts to this version and backs them up. Preserves old programs, history and activations.\nLocation: ") + root, Product, MessageBoxButtons.OKCancel, MessageBoxIcon.Information) != DialogResult.OK) return 0;
