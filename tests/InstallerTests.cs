@@ -18,8 +18,8 @@ public class InstallerTests
     }
 
     [Theory]
-    [InlineData("002_part")]
-    [InlineData("003_part")]
+    [InlineData("Setup-1.2.3")]
+    [InlineData("Setup-1.2.5")]
     public void QaInstallStaysInsideItsFolderAndQaRemoveNeedsAReceipt(string part)
     {
         var setup = Path.Combine(Support.RepoRoot(), part, "bin", "Debug", "net48", "Setup.exe");
