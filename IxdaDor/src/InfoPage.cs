@@ -42,7 +42,7 @@ namespace IxdaDor {
             };
         }
         static Snapshot CopyReading(Snapshot s, string serial) {
-            if (s == null || !(s.Serial == serial) || string.IsNullOrWhiteSpace(s.State)) return null;
+            if (s == null || s.Serial != serial || string.IsNullOrWhiteSpace(s.State)) return null;
             return Json.Read<Snapshot>(Json.Write(s));
         }
         public static void SetBefore(InfoPageData d, Snapshot s) {

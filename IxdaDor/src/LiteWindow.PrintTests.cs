@@ -44,7 +44,7 @@ namespace IxdaDor {
   async void NozzleAsync(){if(!gate.Busy&&DirectNozzle.HardwareValidated&&DirectNozzle.CanOffer(record,demo))await Work("Pripremam test dizni…","Preparing nozzle check…",NozzleCoreAsync);}
   async Task NozzleCoreAsync(){
    List<PrintQueueInfo> queues=await Task.Run(()=>PrintServices.List());var selected=PickQueue(queues,false);if(selected==null)return;
-   if(!Confirm(T("Odštampati JEDAN test dizni? Ubacite jedan običan A4 list.","Print ONE nozzle check? Load one sheet of plain A4 paper.")+"\n\n"+record!.Model+" · "+record.Serial+"\n"+selected.Display+"\n\n"+T("Test se pokreće iz RM. Proverite da li su sve linije na otisku potpune.","The test runs from RM. Check whether all printed lines are complete."))){Notice("Test dizni je otkazan pre slanja.","Nozzle check cancelled before submission.",null);return;}
+   if(!Confirm(T("Odštampati JEDAN test dizni? Ubacite jedan običan A4 list.","Print ONE nozzle check? Load one sheet of plain A4 paper.")+"\n\n"+record.Model+" · "+record.Serial+"\n"+selected.Display+"\n\n"+T("Test se pokreće iz RM. Proverite da li su sve linije na otisku potpune.","The test runs from RM. Check whether all printed lines are complete."))){Notice("Test dizni je otkazan pre slanja.","Nozzle check cancelled before submission.",null);return;}
    var result=await Task.Run(()=>DirectNozzle.Send(service,record,selected,true,OnProgress));
    if(!result.Submission.Accepted||result.Submission.Uncertain){
     Notice("Ishod testa dizni nije potvrđen. Proverite štampač i zapis; zahtev nije ponovljen.","Nozzle-check outcome is unconfirmed. Check the printer and log; the request was not repeated.",result.Submission.Detail+"\n"+result.Folder);
@@ -57,7 +57,7 @@ namespace IxdaDor {
 
 
   async Task PaperAsync(string mode,bool step,int count){
-   var dialog=await Task.Run(()=>PrintServices.ListAll());var q=PickQueue(dialog,false);if(q==null)return;
+   var queues=await Task.Run(()=>PrintServices.ListAll());var q=PickQueue(queues,false);if(q==null)return;
    if(!Confirm(T("Pripremite običan A4 papir. Poslati ","Load plain A4 paper. Send ")+count+T(" listova na:"," sheets to:")+"\n"+q.Display+"\n"+(mode=="BLANK"?T("Prazni listovi — bez oznaka","Blank sheets — no marks"):T("RM probna strana","RM test page"))+"\n"+(step?T("Potvrda posle svakog lista.","Confirmation after each sheet."):T("Svi listovi u jednom poslu.","All sheets in one job.")))) return;
    var folder=Path.Combine(service.DataRoot,"paper-tests",Files.Stamp());Directory.CreateDirectory(folder);
    var usb=record?.Device==null?null:record.Device.UsbPath;

@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using Microsoft.Win32;
-using IxdaDor;
 namespace IxdaDor
 {
     public sealed partial class LiteWindow : Window
@@ -13,21 +12,21 @@ namespace IxdaDor
   // The license is required and the typed consent confirmed before the reset runs.
   async Task ResetAsync()
   {
-    service.Commerce.Require(@record);
-    var typed=ResetConsent(@record);
+    service.Commerce.Require(record);
+    var typed=ResetConsent(record);
     if(typed==null){Notice("Reset nije pokrenut.","Reset was not started.",null);return;}
     await Task.Run(()=>RunReset(typed));
-    grant=service.Commerce.Find(@record);
+    grant=service.Commerce.Find(record);
     RecordOutcome();
   }
 
   async void Reset()
   {
     if(gate.Busy||demo)return;
-    if(@record!=null)grant=service.Commerce.Find(@record);
+    if(record!=null)grant=service.Commerce.Find(record);
     if(ResetBlockReason()=="ACTIVATION"){ShowSimpleActivation("SINGLE");UpdateButtons();return;}
     if(ResetBlockReason()!=null){ShowResetRequirements();UpdateButtons();return;}
-    if(!LitePolicy.CanReset(@record,gate.Busy,demo,grant!=null||service.Commerce.ActiveComputer!=null)||!LitePolicy.Fresh(@record,DateTime.UtcNow))return;
+    if(!LitePolicy.CanReset(record,gate.Busy,demo,grant!=null||service.Commerce.ActiveComputer!=null)||!LitePolicy.Fresh(record,DateTime.UtcNow))return;
     await Work("Priprema reseta…","Preparing reset…",()=>ResetAsync());
   }
 
@@ -44,7 +43,7 @@ namespace IxdaDor
 
   async void VerifyAfterRestart()
   {
-    if(!LitePolicy.CanVerify(@record,gate.Busy,demo))return;
+    if(!LitePolicy.CanVerify(record,gate.Busy,demo))return;
     await Work("Provera posle restarta…","Verifying after restart…",()=>VerifyAfterRestartAsync());
   }
 
@@ -90,10 +89,10 @@ namespace IxdaDor
     {
       await Task.Run(()=>
       {
-        if(fromCode){service.Commerce.ImportCode(chosen,@record);return;}
-        service.Commerce.ImportActivation(chosen,@record);
+        if(fromCode){service.Commerce.ImportCode(chosen,record);return;}
+        service.Commerce.ImportActivation(chosen,record);
       });
-      if(@record!=null)grant=service.Commerce.Find(@record);
+      if(record!=null)grant=service.Commerce.Find(record);
       Notice("Kod je prihvaćen. Klikni Potvrdi reset; slede potvrda fizičkog servisa i serijskog broja.","Code accepted. Choose Confirm reset; physical servicing and serial number confirmation come next.",null);
     });
   }
@@ -101,11 +100,11 @@ namespace IxdaDor
   // One request per device: an unconfirmed local request is retried as the same request.
   async void SubmitOrder()
   {
-    if(gate.Busy||demo||@record==null)return;
+    if(gate.Busy||demo||record==null)return;
     try
     {
       var bridge=new OrderBridgeClient(root,service.DataRoot);
-      OrderBridgeRecord existing=bridge.FindExisting(@record,service.Commerce.InstallationId);
+      OrderBridgeRecord existing=bridge.FindExisting(record,service.Commerce.InstallationId);
       OrderRequest request;
       string path;
       string email;
@@ -122,9 +121,9 @@ namespace IxdaDor
       {
         email=AskOrderEmail();
         if(email==null)return;
-        var dialog=new SaveFileDialog{Filter="RM request (*.rmorder)|*.rmorder",FileName="RM-RESET-"+@record.Model+"-"+DateTime.Now.ToString("yyyyMMddHHmmss")+".rmorder",OverwritePrompt=true};
+        var dialog=new SaveFileDialog{Filter="RM request (*.rmorder)|*.rmorder",FileName="RM-RESET-"+record.Model+"-"+DateTime.Now.ToString("yyyyMMddHHmmss")+".rmorder",OverwritePrompt=true};
         if(dialog.ShowDialog(this)!=true)return;
-        request=service.Commerce.CreateOrder(@record,dialog.FileName);
+        request=service.Commerce.CreateOrder(record,dialog.FileName);
         path=dialog.FileName;
       }
       await Work("Predaja zahteva…","Submitting request…",async()=>

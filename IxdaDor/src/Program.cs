@@ -128,8 +128,8 @@ namespace IxdaDor
                 {
                     Application app = new Application();
                     LiteWindow window = new LiteWindow(root, true);
-                    window.Measure(new Size(900d, 740d));
-                    window.Arrange(new Rect(0d, 0d, 900d, 740d));
+                    window.Measure(new Size(900, 740));
+                    window.Arrange(new Rect(0, 0, 900, 740));
                     if (window.Content == null || !window.Title.Contains("1.7.5") || !window.Title.Contains("DEMO")) throw new InvalidDataException("Lite window preflight failed.");
                     window.Close();
                     app.Shutdown();
@@ -301,14 +301,14 @@ namespace IxdaDor
                             foreach (string input in inputs)
                             {
                                 count.Text = input;
-                                if (validation.Text != AddendaCatalogTests.SheetValidationMessage(input, (int?)null, english)) throw new InvalidDataException("Paper validation feedback mismatch for '" + input + "'.");
+                                if (validation.Text != AddendaCatalogTests.SheetValidationMessage(input, null, english)) throw new InvalidDataException("Paper validation feedback mismatch for '" + input + "'.");
                             }
                             foreach (int preset in AddendaCatalogTests.PaperPresets)
                             {
                                 Button presetButton = FindTagged<Button>(dialog, preset);
                                 if (presetButton == null) throw new InvalidDataException("Missing paper preset " + preset + ".");
                                 presetButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
-                                if (count.Text != preset.ToString() || validation.Text != AddendaCatalogTests.SheetValidationMessage(count.Text, (int?)null, english))
+                                if (count.Text != preset.ToString() || validation.Text != AddendaCatalogTests.SheetValidationMessage(count.Text, null, english))
                                     throw new InvalidDataException("Paper preset did not validate: " + preset);
                             }
                             Button[] feed = new string[] { "PAPER_FEED_TEST", "PAPER_FEED" }.Select(id => FindTagged<Button>(dialog, id)).ToArray();
@@ -358,7 +358,7 @@ namespace IxdaDor
                 }
             }));
             DispatcherFrame frame = new DispatcherFrame();
-            DispatcherTimer timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(25d) };
+            DispatcherTimer timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(25) };
             int ticks = 0;
             timer.Tick += delegate
             {
@@ -456,7 +456,7 @@ namespace IxdaDor
                 }
             }));
             DispatcherFrame frame = new DispatcherFrame();
-            DispatcherTimer timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(25d) };
+            DispatcherTimer timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(25) };
             int ticks = 0;
             timer.Tick += delegate
             {
@@ -517,7 +517,7 @@ namespace IxdaDor
         {
             LiteOperationGate gate = (LiteOperationGate)typeof(LiteWindow).GetField("gate", flags).GetValue(window);
             DispatcherFrame frame = new DispatcherFrame();
-            DispatcherTimer timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(20d) };
+            DispatcherTimer timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(20) };
             int ticks = 0;
             timer.Tick += delegate
             {

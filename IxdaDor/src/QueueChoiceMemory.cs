@@ -38,7 +38,7 @@ namespace IxdaDor {
    Use.Content=T("Koristi izabrani","Use selected");buttons.Children.Add(Use);bottom.Children.Add(buttons);
    AutomationProperties.SetAutomationId(Choices,"RmQueueChoices");AutomationProperties.SetAutomationId(Use,"RmQueueConfirm");
    Choices.SelectionChanged+=(s,e)=>UpdateSelection();Use.Click+=(s,e)=>{if(Choices.SelectedItem is PrintQueueInfo)DialogResult=true;};
-   Action refresh=delegate{var keep=Choices.SelectedItem as PrintQueueInfo;Choices.ItemsSource=ShowAll.IsChecked==true?all:matching;Choices.SelectedItem=keep!=null&&((System.Collections.IEnumerable)Choices.ItemsSource).Cast<object>().Contains(keep)?keep:null;UpdateSelection();};
+   Action refresh=delegate{var keep=Choices.SelectedItem as PrintQueueInfo;Choices.ItemsSource=ShowAll.IsChecked==true?all:matching;Choices.SelectedItem=keep!=null&&Choices.ItemsSource.Cast<object>().Contains(keep)?keep:null;UpdateSelection();};
    ShowAll.Checked+=delegate{refresh();};ShowAll.Unchecked+=delegate{refresh();};refresh();
    if(previous!=null){var hit=all.SingleOrDefault(q=>QueueChoiceMemory.Same(q,previous));if(hit!=null){if(!matching.Contains(hit))ShowAll.IsChecked=true;Choices.SelectedItem=hit;}}
    root.Children.Add(Choices);Content=root;Loaded+=delegate{UpdateSelection();Choices.Focus();};
