@@ -145,8 +145,7 @@ namespace IxdaDor
                     RequireRead(prepared); var snapshot=Parser.Snapshot(prepared.Output,current,profile);
                     if(snapshot.Serial!=record.Serial||!Parser.ResetStateAllowed(snapshot.State)) throw new InvalidDataException("Identitet ili stanje nisu stabilni tokom pripreme.");
                     Parser.ValidatePlan(prepared.Output,profile); current=Refetch(bundle,current,folder,"07"); record.Device=current;
-                    var liveTarget=current; var liveProfile=profile; var liveSerial=record.Serial;
-                    gate=new PromptGate(liveTarget,liveProfile,liveSerial,delegate{ Commerce.Claim(record); record.State="RESET_STARTED"; record.Note="Pravo rezervisano neposredno pre potvrde upisa; ishod još nije potvrđen."; Save(record); });
+                    gate=new PromptGate(current,profile,record.Serial,delegate{ Commerce.Claim(record); record.State="RESET_STARTED"; record.Note="Pravo rezervisano neposredno pre potvrde upisa; ishod još nije potvrđen."; Save(record); });
                     var writeArgs=new[]{"--model",current.Model,"--interface",current.Index.ToString(CultureInfo.InvariantCulture),"--no-update"};
                     var write=Run(bundle,writeArgs,folder,"08 Reset jastučića posle prihvaćenog upozorenja",gate);
                     record.WriteAuthorized=gate.Authorized;

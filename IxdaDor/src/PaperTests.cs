@@ -39,10 +39,10 @@ namespace IxdaDor {
     }
     public static PaperSubmission SubmitOnce(string folder,int first,int count,int total,string mode,Func<PaperSubmission> submit) {
       Validate(first,count,total,mode);
-      Func<string> attempt=()=>Path.Combine(folder,"attempt-"+first+".json"); Func<string> outcome=()=>Path.Combine(folder,"submission-"+first+".json");
-      using (var f=new FileStream(attempt(),FileMode.CreateNew,FileAccess.Write,FileShare.None)) { var b=Encoding.UTF8.GetBytes(Json.Write(new{first,count,total,mode,utc=DateTime.UtcNow.ToString("o")}));f.Write(b,0,b.Length);f.Flush(true); }
+      string attempt=Path.Combine(folder,"attempt-"+first+".json"), outcome=Path.Combine(folder,"submission-"+first+".json");
+      using (var f=new FileStream(attempt,FileMode.CreateNew,FileAccess.Write,FileShare.None)) { var b=Encoding.UTF8.GetBytes(Json.Write(new{first,count,total,mode,utc=DateTime.UtcNow.ToString("o")}));f.Write(b,0,b.Length);f.Flush(true); }
       PaperSubmission res; try{res=submit();}catch(Exception ex){res=new PaperSubmission{State="OUTCOME_UNCERTAIN",Detail=ex.ToString(),FirstSheet=first,Requested=count};}
-      Files.Atomic(outcome(),Json.Write(res)); return res;
+      Files.Atomic(outcome,Json.Write(res)); return res;
     }
     public static PaperSubmission Send(string folder,PrintQueueInfo queue,string usbPath,int first,int count,int total,string mode,bool english)
     { return Send(folder,queue,usbPath,first,count,total,mode,english,null); }
