@@ -46,12 +46,12 @@ namespace IxdaDor {
     samePending.Serial="OLD-1110"; samePending.State="BLOCKED";
     Check(LiteWindow.SimpleResumePending(samePending,new[]{previous})==samePending,"failed fresh read cannot be hidden by a historical success");
     string status=Fixtures.Status(false);
-    Func<string,string,string> P=(n,v)=>"    "+n.PadRight(14)+" "+v+"\r\n";
-    var parsed=Parser.Snapshot(status+P("Black","UNKNOWN")+P("Cyan","[#####-----]  50%  OK")+P("Yellow","[----------]   0%  EMPTY"),Fixtures.Device(),Fixtures.Catalog().Models["L5290"]);
+    Func<string,string,string> inkLine=(n,v)=>"    "+n.PadRight(14)+" "+v+"\r\n";
+    var parsed=Parser.Snapshot(status+inkLine("Black","UNKNOWN")+inkLine("Cyan","[#####-----]  50%  OK")+inkLine("Yellow","[----------]   0%  EMPTY"),Fixtures.Device(),Fixtures.Catalog().Models["L5290"]);
     Check(!parsed.Consumables.Single(x=>x.Name=="Black").Percent.HasValue,"unknown ink is not zero");
     Check(parsed.Consumables.Single(x=>x.Name=="Cyan").Percent==50 && parsed.Consumables.Single(x=>x.Name=="Cyan").Percent.HasValue,"reported ink percentage parsed");
     Check(parsed.Consumables.Single(x=>x.Name=="Yellow").Percent==0 && parsed.Consumables.Single(x=>x.Name=="Yellow").Percent.HasValue,"explicit empty ink remains zero");
-    var invalid=Parser.Snapshot(status+P("Cyan","[##########] 101%  OK")+P("Black","[#####-----] 50%  OK")+P("Black","[#####-----] 55%  OK"),Fixtures.Device(),Fixtures.Catalog().Models["L5290"]);
+    var invalid=Parser.Snapshot(status+inkLine("Cyan","[##########] 101%  OK")+inkLine("Black","[#####-----] 50%  OK")+inkLine("Black","[#####-----] 55%  OK"),Fixtures.Device(),Fixtures.Catalog().Models["L5290"]);
     Check(!invalid.Consumables.Single(x=>x.Name=="Cyan").Percent.HasValue,"out of range ink remains unknown");
     Check(!invalid.Consumables.Single(x=>x.Name=="Black").Percent.HasValue,"conflicting duplicate ink remains unknown");
     var app=new Application{ShutdownMode=ShutdownMode.OnExplicitShutdown};
@@ -88,11 +88,11 @@ namespace IxdaDor {
       var maintenance=(Window)typeof(LiteWindow).GetMethod("BuildSimpleMaintenance",F).Invoke(w,new object[]{record,flush});
       maintenance.ShowInTaskbar=false; maintenance.WindowStartupLocation=WindowStartupLocation.Manual;
       maintenance.Left=-10000; maintenance.Top=-10000; maintenance.Show(); maintenance.UpdateLayout();
-      var open=System.Linq.Enumerable.Single(Descendants(maintenance).OfType<Button>(),x=>AutomationProperties.GetAutomationId(x)=="RmMaintenanceOpenDriver");
+      var open=Descendants(maintenance).OfType<Button>().Single(x=>AutomationProperties.GetAutomationId(x)=="RmMaintenanceOpenDriver");
       Check(open.Content.ToString()==(en?"Open Epson maintenance":"Otvori Epson održavanje"),"maintenance labels driver handoff without promising direct execution");
       Check(open.IsEnabled!=flush,"flushing requires acknowledgement before driver handoff");
       if(flush) {
-       System.Linq.Enumerable.Single(Descendants(maintenance).OfType<CheckBox>()).IsChecked=true;
+       Descendants(maintenance).OfType<CheckBox>().Single().IsChecked=true;
        Check(open.IsEnabled,"flushing acknowledgement enables driver handoff only");
       }
       Capture(maintenance,Path.Combine(output,(flush?"FLUSH-":"CLEAN-")+(en?"EN":"SR")+".png"));
@@ -106,57 +106,57 @@ namespace IxdaDor {
      Check(request.IsEnabled,"already-reset reading permits a new requested trial");
      Check((string)typeof(LiteWindow).GetMethod("ResetBlockReason",F).Invoke(w,null)=="ACTIVATION","repeat trial still requires a new activation");
      var commerce=((Service)Get(w,"service")).Commerce;
-     string requestId=RequestExchange.Prepare(commerce,record,"SINGLE",Path.Combine(data,"request-share"));
-     Check(RequestExchange.Parse(RequestExchange.Message(requestId,en))==requestId,
+     string requestJson=RequestExchange.Prepare(commerce,record,"SINGLE",Path.Combine(data,"request-share"));
+     Check(RequestExchange.Parse(RequestExchange.Message(requestJson,en))==requestJson,
       "zero-counter trial prepares a complete copyable request");
-     Check(RequestExchange.Prepare(commerce,record,"SINGLE",Path.Combine(data,"request-share"))==requestId,
+     Check(RequestExchange.Prepare(commerce,record,"SINGLE",Path.Combine(data,"request-share"))==requestJson,
       "repeated copy preserves request ID within one reading");
-     string mail=LiteWindow.SimpleMailUri(requestId,"test+trial@example.com",en);
+     string mail=LiteWindow.SimpleMailUri(requestJson,"test+trial@example.com",en);
      string encoded=mail.Substring(mail.IndexOf("&body=")+6);
      string body=Uri.UnescapeDataString(encoded);
      Check(mail.StartsWith("mailto:requests@tool-vendor.example?subject=")
-      && RequestExchange.Parse(body)==requestId,"completed email preserves exact request and recipient");
+      && RequestExchange.Parse(body)==requestJson,"completed email preserves exact request and recipient");
      bool mailRejected=false;
-     try{ LiteWindow.SimpleMailUri(requestId,"bad\r\nBcc:other@example.com",en);}
+     try{ LiteWindow.SimpleMailUri(requestJson,"bad\r\nBcc:other@example.com",en);}
      catch{ mailRejected=true; }
      Check(mailRejected,"email header injection rejected");
      w.Show(); w.UpdateLayout();
-     var request1=(Window)typeof(LiteWindow).GetMethod("BuildSimpleRequestForm",F).Invoke(w,new object[]{requestId});
-     request1.ShowInTaskbar=false; request1.WindowStartupLocation=WindowStartupLocation.Manual;
-     request1.Left=-10000; request1.Top=-10000; request1.Show(); request1.UpdateLayout();
-     var preview=System.Linq.Enumerable.Single(Descendants(request1).OfType<TextBox>(),
+     var requestForm=(Window)typeof(LiteWindow).GetMethod("BuildSimpleRequestForm",F).Invoke(w,new object[]{requestJson});
+     requestForm.ShowInTaskbar=false; requestForm.WindowStartupLocation=WindowStartupLocation.Manual;
+     requestForm.Left=-10000; requestForm.Top=-10000; requestForm.Show(); requestForm.UpdateLayout();
+     var preview=Descendants(requestForm).OfType<TextBox>().Single(
       x=>AutomationProperties.GetAutomationId(x)=="RmRequestPreview");
-     var copy=System.Linq.Enumerable.Single(Descendants(request1).OfType<Button>(),
+     var copy=Descendants(requestForm).OfType<Button>().Single(
       x=>AutomationProperties.GetAutomationId(x)=="RmCopyRequest");
-     var mailOptions=System.Linq.Enumerable.Single(Descendants(request1).OfType<Expander>(),
+     var mailOptions=Descendants(requestForm).OfType<Expander>().Single(
       x=>AutomationProperties.GetAutomationId(x)=="RmRequestMailOptions");
      Check(preview.IsVisible && preview.IsReadOnly && copy.IsVisible && copy.IsEnabled && !mailOptions.IsExpanded,
       "preview and copying are immediately available without email");
-     Check(preview.Text==(string)copy.Tag && RequestExchange.Parse((string)copy.Tag)==requestId,
+     Check(preview.Text==(string)copy.Tag && RequestExchange.Parse((string)copy.Tag)==requestJson,
       "copy includes the exact visible request accepted by administrator parser");
      Check(preview.Text.Contains("DEMO-3256") && preview.Text.Contains("IDLE")
       && preview.Text.Contains(en?"Read at:":"Očitano:"),
       "preview includes serial, reported status and reading time");
      Check(!preview.Text.Contains(en?"sent successfully":"uspešno poslat"),
       "preview never claims delivery");
-     Capture(request1,Path.Combine(output,en?"COPY-REQUEST-EN.png":"COPY-REQUEST-SR.png"));
-     mailOptions.IsExpanded=true; request1.UpdateLayout();
-     var send=System.Linq.Enumerable.Single(Descendants(request1).OfType<Button>(),
+     Capture(requestForm,Path.Combine(output,en?"COPY-REQUEST-EN.png":"COPY-REQUEST-SR.png"));
+     mailOptions.IsExpanded=true; requestForm.UpdateLayout();
+     var send=Descendants(requestForm).OfType<Button>().Single(
       x=>AutomationProperties.GetAutomationId(x)=="RmSendRequest");
-     var email=System.Linq.Enumerable.Single(Descendants(request1).OfType<TextBox>(),
+     var email=Descendants(requestForm).OfType<TextBox>().Single(
       x=>AutomationProperties.GetAutomationId(x)=="RmRequestEmail");
      Check(!send.IsEnabled,"request form requires valid reply email");
      email.Text="customer@example.com";
      Check(send.IsEnabled && send.Content.ToString()==(en?"Open completed email":"Otvori popunjen mejl"),
       "offline form labels email composition rather than claiming automatic delivery");
-     Capture(request1,Path.Combine(output,en?"REQUEST-FORM-EN.png":"REQUEST-FORM-SR.png"));
-     request1.Close();
+     Capture(requestForm,Path.Combine(output,en?"REQUEST-FORM-EN.png":"REQUEST-FORM-SR.png"));
+     requestForm.Close();
      var consentWindow=(Window)typeof(LiteWindow).GetMethod("BuildSimpleConsent",F).Invoke(w,new object[]{record});
      consentWindow.ShowInTaskbar=false; consentWindow.WindowStartupLocation=WindowStartupLocation.Manual;
      consentWindow.Left=-10000; consentWindow.Top=-10000; consentWindow.Show(); consentWindow.UpdateLayout();
-     var confirmReset=System.Linq.Enumerable.Single(Descendants(consentWindow).OfType<Button>(),
+     var confirmReset=Descendants(consentWindow).OfType<Button>().Single(
       x=>AutomationProperties.GetAutomationId(x)=="RmConfirmReset");
-     var consent=System.Linq.Enumerable.Single(Descendants(consentWindow).OfType<CheckBox>());
+     var consent=Descendants(consentWindow).OfType<CheckBox>().Single();
      Check(!confirmReset.IsEnabled && !Descendants(consentWindow).OfType<TextBox>().Any(),
       "consent requires physical servicing without manual serial entry");
      consent.IsChecked=true;
@@ -274,7 +274,7 @@ namespace IxdaDor {
      var infoPreview=(Window)typeof(LiteWindow).GetMethod("BuildInfoPreview",F).Invoke(w,new object[]{record,info});
      infoPreview.ShowInTaskbar=false; infoPreview.WindowStartupLocation=WindowStartupLocation.Manual;
      infoPreview.Left=-10000; infoPreview.Top=-10000; infoPreview.Show(); infoPreview.UpdateLayout();
-     var copies=System.Linq.Enumerable.Single(Descendants(infoPreview).OfType<ComboBox>(),
+     var copies=Descendants(infoPreview).OfType<ComboBox>().Single(
       x=>AutomationProperties.GetAutomationId(x)=="RmInfoCopies");
      Check(copies.Items.Count==10 && (int)copies.SelectedItem==1,"info preview defaults to one sheet and bounds copies to ten");
      Capture(infoPreview,Path.Combine(output,en?"INFO-PREVIEW-EN.png":"INFO-PREVIEW-SR.png"));
@@ -356,14 +356,14 @@ namespace IxdaDor {
     }
 
     // Drive actual refresh buttons through DEMO discovery, selection and counter reads.
-    SynchronizationContext.SetSynchronizationContext(new System.Windows.Threading.DispatcherSynchronizationContext(System.Windows.Threading.Dispatcher.CurrentDispatcher));
+    SynchronizationContext.SetSynchronizationContext(new DispatcherSynchronizationContext(Dispatcher.CurrentDispatcher));
     var live=new LiteWindow(root,true,Path.Combine(output,"demo-flow"));
     var liveGate=(LiteOperationGate)Get(live,"gate"); var liveService=(Service)Get(live,"service");
-    var pending2=new SessionRecord{Id="OLD-L1110",Model="L1110",Serial="OLD-1110",Demo=true,State="AWAITING_RESTART",
+    var pending=new SessionRecord{Id="OLD-L1110",Model="L1110",Serial="OLD-1110",Demo=true,State="AWAITING_RESTART",
      CreatedUtc=DateTime.UtcNow.AddDays(-1).ToString("o")};
-    pending2.Folder=Path.Combine(liveService.DataRoot,"sessions",pending2.Id);
-    Directory.CreateDirectory(pending2.Folder); liveService.Save(pending2);
-    string oldAfterResume=File.ReadAllText(Path.Combine(pending2.Folder,"session.json"));
+    pending.Folder=Path.Combine(liveService.DataRoot,"sessions",pending.Id);
+    Directory.CreateDirectory(pending.Folder); liveService.Save(pending);
+    string oldAfterResume=File.ReadAllText(Path.Combine(pending.Folder,"session.json"));
     typeof(LiteWindow).GetMethod("CheckPending",F).Invoke(live,null);
     Check(Get(live,"record")==null && ((Button)Get(live,"simpleRead")).IsEnabled,
      "startup with saved L1110 does not claim it is connected or disable discovery");
@@ -372,7 +372,7 @@ namespace IxdaDor {
     Check(liveService.History().Count==1 && Get(live,"record")==null &&
      ((ComboBox)Get(live,"devices")).SelectedIndex==-1,
      "startup discovers only: no counter read or silent selection");
-    Set(live,"record",pending2); Refresh(live);
+    Set(live,"record",pending); Refresh(live);
     ((Button)Get(live,"simpleRefresh")).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
     Pump(liveGate);
     Check(Get(live,"record")!=null && liveService.History().Count==2,
@@ -382,17 +382,17 @@ namespace IxdaDor {
      ((ComboBox)Get(live,"devices")).Items.Count>0,
      "refresh populates persistent chooser");
     ((Button)Get(live,"simpleRead")).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-    var deadline=DateTime.UtcNow; while(liveGate.Busy && DateTime.UtcNow-deadline<TimeSpan.FromSeconds(20)) {
-     var frame=new System.Windows.Threading.DispatcherFrame();
-     System.Windows.Threading.Dispatcher.CurrentDispatcher.BeginInvoke(
-      System.Windows.Threading.DispatcherPriority.Background,new Action(()=>frame.Continue=false));
-     System.Windows.Threading.Dispatcher.PushFrame(frame);
+    var started=DateTime.UtcNow; while(liveGate.Busy && DateTime.UtcNow-started<TimeSpan.FromSeconds(20)) {
+     var frame=new DispatcherFrame();
+     Dispatcher.CurrentDispatcher.BeginInvoke(
+      DispatcherPriority.Background,new Action(()=>frame.Continue=false));
+     Dispatcher.PushFrame(frame);
     }
     var liveRecord=Get(live,"record") as SessionRecord;
     Check(!liveGate.Busy && liveRecord!=null && liveRecord.Demo && liveRecord.State=="READ_OK",
      "manual refresh reads the selected device through DEMO backend");
     Check(liveService.History().Count==afterRefresh+1,"one manual refresh creates exactly one read");
-    Check(liveRecord.Serial!=pending2.Serial && File.ReadAllText(Path.Combine(pending2.Folder,"session.json"))==oldAfterResume,
+    Check(liveRecord.Serial!=pending.Serial && File.ReadAllText(Path.Combine(pending.Folder,"session.json"))==oldAfterResume,
      "switching printers preserves old pending session byte for byte");
     Check(!((Button)Get(live,"simpleRequest")).IsEnabled && !((Button)Get(live,"simpleContinue")).IsEnabled,
      "DEMO cannot copy activation request or reset");
@@ -403,7 +403,7 @@ namespace IxdaDor {
     secondDemo.UsbPath="SECOND-DEMO-USB"; secondDemo.Index=7;
     var deviceList=(ComboBox)Get(live,"devices");
     typeof(LiteWindow).GetMethod("SimpleSetDevices",F).Invoke(live,new object[]{new List<DeviceInfo>{firstDemo,secondDemo},null});
-    Set(live,"record",pending2); Set(live,"grant",new PaidGrant());
+    Set(live,"record",pending); Set(live,"grant",new PaidGrant());
     afterRefresh=liveService.History().Count;
     deviceList.SelectedItem=secondDemo;
     Check(liveGate.Busy && Get(live,"record")==null && Get(live,"grant")==null,
@@ -451,10 +451,10 @@ namespace IxdaDor {
   static void Pump(LiteOperationGate gate) {
    var started=DateTime.UtcNow;
    while(gate.Busy && DateTime.UtcNow-started<TimeSpan.FromSeconds(20)) {
-    var frame=new System.Windows.Threading.DispatcherFrame();
-    System.Windows.Threading.Dispatcher.CurrentDispatcher.BeginInvoke(
-     System.Windows.Threading.DispatcherPriority.Background,new Action(()=>frame.Continue=false));
-    System.Windows.Threading.Dispatcher.PushFrame(frame);
+    var frame=new DispatcherFrame();
+    Dispatcher.CurrentDispatcher.BeginInvoke(
+     DispatcherPriority.Background,new Action(()=>frame.Continue=false));
+    Dispatcher.PushFrame(frame);
    }
    Check(!gate.Busy,"refresh finishes");
   }
@@ -462,12 +462,12 @@ namespace IxdaDor {
    for(int i=0;i<VisualTreeHelper.GetChildrenCount(parent);i++) {
     var child=VisualTreeHelper.GetChild(parent,i);
     yield return child;
-    foreach(var child2 in Descendants(child)) yield return child2;
+    foreach(var descendant in Descendants(child)) yield return descendant;
    }
   }
   static void Capture(Window w,string path) {
    w.UpdateLayout();
-   Dispatcher.CurrentDispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Render,new Action(()=>{}));
+   Dispatcher.CurrentDispatcher.Invoke(DispatcherPriority.Render,new Action(()=>{}));
    var element=(FrameworkElement)w.Content;
    var target=new System.Windows.Media.Imaging.RenderTargetBitmap((int)element.ActualWidth,(int)element.ActualHeight,96,96,
     PixelFormats.Pbgra32);
