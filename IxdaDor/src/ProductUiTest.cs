@@ -115,13 +115,13 @@ namespace IxdaDor {
             tabs.SelectedIndex=0; window.UpdateLayout();
           }
           if(method=="PurchaseCenterClick") {
-            bool importTestDemo=(bool)typeof(LiteWindow).GetField("demo",flags).GetValue(owner);
-            if(importTestDemo) {
-              foreach(var cancelButton in Descendants<Button>(window))
-                if(AutomationProperties.GetAutomationId(cancelButton).StartsWith("RmPurchase")) Require(!cancelButton.IsEnabled,"demo purchase does not import or issue activation");
+            bool demo=(bool)typeof(LiteWindow).GetField("demo",flags).GetValue(owner);
+            if(demo) {
+              foreach(var button in Descendants<Button>(window))
+                if(AutomationProperties.GetAutomationId(button).StartsWith("RmPurchase")) Require(!button.IsEnabled,"demo purchase does not import or issue activation");
             } else {
               var plan=Descendants<ComboBox>(window).Single(); var request=Descendants<TextBox>(window).Single(x=>AutomationProperties.GetAutomationId(x)=="RmRequestMessage"); var copy=Descendants<Button>(window).Single(x=>AutomationProperties.GetAutomationId(x)=="RmPurchaseCopy");
-              var expectedSerial=RequestExchange.Parse(request.Text);
+              var expectedRequest=RequestExchange.Parse(request.Text);
               for(int index=0;index<3;index++) {
                 plan.SelectedIndex=index; window.UpdateLayout();
                 if(string.IsNullOrEmpty(request.Text)) throw new InvalidDataException("Request UI: "+Descendants<TextBlock>(window).Single(x=>AutomationProperties.GetAutomationId(x)=="RmRequestSummary").Text);
@@ -131,7 +131,7 @@ namespace IxdaDor {
                 else Require(Json.Read<ComputerLicenseRequest>(copied).Plan==(index==1?"MONTHLY":"PERPETUAL"),"plan selection updates the copied request");
                 Capture((FrameworkElement)window.Content,Path.Combine(output,"Request-ready-"+index+"-"+(english?"en":"sr")+".png"));
               }
-              plan.SelectedIndex=0; window.UpdateLayout(); Require(RequestExchange.Parse(request.Text)==expectedSerial,"return to one reset reuses the same request");
+              plan.SelectedIndex=0; window.UpdateLayout(); Require(RequestExchange.Parse(request.Text)==expectedRequest,"return to one reset reuses the same request");
             }
           }
           if(method=="ModelsClick") { var search=Descendants<TextBox>(window).Single(); search.Text="NO-SUCH-MODEL"; window.UpdateLayout(); Require(Descendants<ListBox>(window).Single().Items.Count==0,"model search can return no matches"); search.Text="L5290"; window.UpdateLayout(); Require(Descendants<ListBox>(window).Single().Items.Count>0,"local model search finds fixture profile"); }
