@@ -267,12 +267,12 @@ namespace IxdaDor
    RenderRecord();UpdateButtons();
   }
 
-  void SimpleStartupList(){if(demo||File.Exists(service.Engine.Archive))Preview(null,null);}
+  void SimpleStartupList(){if(demo||File.Exists(service.Engine.Archive))Discover(null,null);}
 
   async void SimpleRefreshClick(object s,RoutedEventArgs e)
   {
    if(gate.Busy)return;
-   if(!demo&&!File.Exists(service.Engine.Archive)){Preview(s,e);return;}
+   if(!demo&&!File.Exists(service.Engine.Archive)){Discover(s,e);return;}
    await Work("Tražim USB uređaje…","Finding USB devices…",async()=>{var found=await Task.Run(()=>service.Discover());SimpleSetDevices(found,devices.SelectedItem as DeviceInfo);});
    // A fresh reading follows; SimpleAcceptReading resumes an unverified job of the same printer.
    if(devices.SelectedItem is DeviceInfo d&&d.Allowed){record=null;grant=null;Read(s,e);}

@@ -48,7 +48,7 @@ namespace IxdaDor
             if(record!=null && Labels.CanVerify(record.State) && !Confirm(T("Sačuvan je nedovršen reset. Nova sesija ne zamenjuje 'Proveri posle restarta'. Nastaviti novo očitavanje?","An unresolved reset exists. A new read does not replace Verify after restart. Start a separate read?"))) return;
             await Work("Očitavanje statusa i brojača…","Reading status and counters…",async()=>{ SimpleAcceptReading(await Task.Run(()=>service.Read(d)),service.History()); grant=service.Commerce.Find(record); RecordOutcome(); });
         }
-        private async void Preview(object sender, RoutedEventArgs e)
+        private async void Discover(object sender, RoutedEventArgs e)
         {
             if(gate.Busy) return;
             if(!demo && !File.Exists(service.Engine.Archive) && !Confirm(T("EWR 1.4.1 nije u kešu. Program će ga preuzeti sa izvornog projekta i proveriti SHA-256. Za rad bez interneta koristite 'Učitaj EWR ZIP'. Nastaviti?","EWR 1.4.1 is not cached. Download the pinned archive from the original project and verify SHA-256? For offline setup use Import EWR ZIP."))) return;

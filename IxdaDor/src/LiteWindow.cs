@@ -61,7 +61,7 @@ namespace IxdaDor
 
   void DiscoverClick(object s,RoutedEventArgs e)
   {
-   Preview(s,e);
+   Discover(s,e);
   }
 
   void ReadClick(object s,RoutedEventArgs e)
