@@ -82,12 +82,12 @@ internal partial class Setup {
    foreach(KeyValuePair<string,string> f in expected){string p=Safe(AppDir,f.Key);if(!File.Exists(p)||HashFile(p)!=f.Value)throw new IOException("Existing version was modified; preserved: "+p);}
    foreach(KeyValuePair<string,string> f in expected)File.Delete(Safe(stage,f.Key));EmptyDirectories(stage);Directory.Delete(stage);
   } else Directory.Move(stage,AppDir);}finally{if(Directory.Exists(stage))Directory.Delete(stage,true);}
-  foreach(KeyValuePair<string,string> f in expected)receipt.Files["1.2.3-RC1/"+f.Key]=f.Value;
+  foreach(KeyValuePair<string,string> f in expected)receipt.Files[Version+"/"+f.Key]=f.Value;
   string uninstaller=Path.Combine(AppDir,"Uninstall.exe");
   string selfPath=Assembly.GetExecutingAssembly().Location;
   if(File.Exists(uninstaller)){if(HashFile(uninstaller)!=HashFile(selfPath))throw new IOException("Unknown uninstaller preserved");}
   else File.Copy(selfPath,uninstaller);
-  receipt.Files["1.2.3-RC1/Uninstall.exe"]=HashFile(uninstaller);SaveReceipt(receipt);
+  receipt.Files[Version+"/Uninstall.exe"]=HashFile(uninstaller);SaveReceipt(receipt);
   AddLink(receipt,Desktop,Product,Exe);AddLink(receipt,Programs,Product,Exe);
   using(RegistryKey k=Registry.CurrentUser.CreateSubKey(Reg)){
    k.SetValue("DisplayName","RM Reset Lite 1.2 SDK (RC1)");k.SetValue("DisplayVersion",Version);k.SetValue("Publisher","BelriRia");k.SetValue("InstallLocation",root);k.SetValue("DisplayIcon",Exe+",0");k.SetValue("UninstallString","\""+uninstaller+"\" --uninstall");k.SetValue("NoModify",1,RegistryValueKind.DWord);k.SetValue("NoRepair",1,RegistryValueKind.DWord);k.SetValue("EstimatedSize",expected.Sum(p=>(int)(new FileInfo(Safe(AppDir,p.Key)).Length/1024)),RegistryValueKind.DWord);
