@@ -71,7 +71,7 @@ namespace IxdaDor
                     string dataRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BelriRia", demo ? "IxdaDorReset-DEMO" : "IxdaDorReset");
                     try
                     {
-                        PortableBootstrap.PrepareEngine(Path.Combine(dataRoot, "cache", "EWR-v1.4.1-win.zip"));
+                        PortableBootstrap.PrepareEngine(Path.Combine(dataRoot, "cache", EngineManager.ArchiveName));
                     }
                     catch (Exception ex)
                     {
@@ -179,8 +179,8 @@ namespace IxdaDor
             if (shop.ResetPriceMinor != 0 || File.Exists(Path.Combine(resources, "settings", "issuer-public.xml")) || !string.IsNullOrEmpty(Json.Text(Json.Object(Json.Serializer().DeserializeObject(File.ReadAllText(shopPath))), "OrderEndpoint")))
                 throw new InvalidDataException("First-run sales defaults are unsafe.");
             I18n.Load(resources);
-            PortableBootstrap.PrepareEngine(Path.Combine(dataRoot, "cache", "EWR-v1.4.1-win.zip"));
-            if (Files.Hash(Path.Combine(dataRoot, "cache", "EWR-v1.4.1-win.zip")) != "f4112e2b20c595b7d489b22d4872a762427dd09dcba748bf1a8321d40db934aa")
+            PortableBootstrap.PrepareEngine(Path.Combine(dataRoot, "cache", EngineManager.ArchiveName));
+            if (Files.Hash(Path.Combine(dataRoot, "cache", EngineManager.ArchiveName)) != EngineManager.ArchiveHash)
                 throw new InvalidDataException("Embedded EWR was not prepared in the isolated test root.");
             Application app = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
             try
@@ -209,7 +209,7 @@ namespace IxdaDor
                 StartupWindowCheck(recovered, dataRoot);
                 if (File.ReadAllText(preservePath) != "existing valid user data" || File.ReadAllText(Path.Combine(dataRoot, "commerce", "installation-id.txt")) != installationId)
                     throw new InvalidDataException("Existing data changed after recovery.");
-                string helperPath = Path.Combine(dataRoot, "cache", "EWR-v1.4.1-win.zip");
+                string helperPath = Path.Combine(dataRoot, "cache", EngineManager.ArchiveName);
                 File.WriteAllText(helperPath, "damaged helper", Encoding.UTF8);
                 bool rejected = false;
                 try
